@@ -10,6 +10,7 @@ namespace Zenronor
         private Main.ReaderGetter reader;
         private User ownUser;
         private CallMessageUpdater messageUpdater;
+        private string callServer;
 
         public static bool CallIsActive;
         private Call activeCall;
@@ -33,9 +34,10 @@ namespace Zenronor
             this.messageUpdater = messageUpdater;
         }
 
-        internal void Initialize(Main.ReaderGetter reader)
+        internal void Initialize(Main.ReaderGetter reader, string callServer)
         {
             this.reader = reader;
+            this.callServer = callServer;
         }
 
         public async Task AcceptCall(Message message)
@@ -138,7 +140,7 @@ namespace Zenronor
             int port = 9753;
             if (Main.version.Contains("dev")) port = 9754;
             ActiveCall = new Call(message);
-            ActiveCall.Start("calls.example", port);
+            ActiveCall.Start(callServer, port);
             onCallStart?.Invoke();
             return ActiveCall;
         }

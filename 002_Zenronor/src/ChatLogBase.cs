@@ -48,7 +48,7 @@ namespace Zenronor
         {
             T chatmsg = chatEntryFromMessage(message);
             Messagedata.Request request = message.Metadata as Messagedata.Request;
-            if (request != null && request.State == Messagedata.Request.RequestState.OPEN)
+            if (request != null && request.State == Messagedata.RequestUpdate.State.NO_ACTION)
             {
                 SetRequestButton(chatmsg, Data.eventHandlers.HandleRequest);
             }
@@ -57,7 +57,7 @@ namespace Zenronor
                 Messagedata.CallInfo callInfo = message.Metadata as Messagedata.CallInfo;
                 if (callInfo != null)
                 {
-                    if (callInfo.state == Messagedata.CallInfo.State.WAITING && callInfo.Target is User)
+                    if (callInfo.state == Messagedata.CallInfo.State.ACTIVE && callInfo.Target is User)
                     {
                         SetRequestButton(chatmsg, Data.eventHandlers.HandleCallRequest);
                     }

@@ -505,7 +505,7 @@ namespace Zenronor
             // The handler is read from the old SingleButton's Tag before that button is replaced.
             // The new button has a null Tag, so SetSingleButton subscribes its click handler once
             // and stores the handler.
-            if ((Message.Metadata is CallInfo details) && (details.state == CallInfo.States.INCOMING) && (details.Target is Group))
+            if ((Message.Metadata is CallInfo details) && (details.state == CallInfo.State.ACTIVE) && (details.Target is Group))
             {
                 ChatEntryBase.Button button = new ChatEntryBase.Button()
                 {

@@ -16,5 +16,9 @@ namespace Zenronor
         public string programDataPath;
         public string downloadPath;
         public string updaterPath;
+        public string chatServer;
+        public int chatPort;
+        public string updateServer;
+        public string callServer;
     }
 }

@@ -73,8 +73,8 @@ namespace Zenronor
                 throw new ArgumentException("Group name does not form a valid directory name", nameof(name));
             }
             Directory.CreateDirectory(groupPath);
-            File.WriteAllBytes(groupPath + sep + "private.ssl", groupChatKeys.PrivateKey);
-            File.WriteAllBytes(groupPath + sep + "public.ssl", groupChatKeys.PublicKey);
+            System.IO.File.WriteAllBytes(groupPath + sep + "private.ssl", groupChatKeys.PrivateKey);
+            System.IO.File.WriteAllBytes(groupPath + sep + "public.ssl", groupChatKeys.PublicKey);
         }
 
         private static bool IsInsideDirectory(string baseDir, string path)

@@ -123,7 +123,7 @@ namespace Zenronor
             {
                 long previousUpdate = long.Parse(File.ReadAllText(lastUpdateFile));
                 if (previousUpdate > 0) {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://updates.example/Zenronor.php?" + previousUpdate);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + config.updateServer + "/Zenronor.php?" + previousUpdate);
                     request.UserAgent = "Zenronor Web Crawler";
                     StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
                     var commitMessagesSinceUpdate = reader.ReadToEnd();
@@ -139,13 +139,13 @@ namespace Zenronor
             {
                 oldUpdaterVersion = File.ReadAllText(updaterVersionFile);
             }
-            client.DownloadFile("https://updates.example/updaterversion.txt", updaterVersionFile);
+            client.DownloadFile("https://" + config.updateServer + "/updaterversion.txt", updaterVersionFile);
             if (!File.Exists(updaterPathFile) || File.ReadAllText(updaterVersionFile) != oldUpdaterVersion)
             {
-                client.DownloadFile("https://updates.example/Updater.exe", updaterPathFile);
+                client.DownloadFile("https://" + config.updateServer + "/Updater.exe", updaterPathFile);
             }
 
-            client.DownloadFile("https://updates.example/appversion.txt", appVersionFile);
+            client.DownloadFile("https://" + config.updateServer + "/appversion.txt", appVersionFile);
             if (File.ReadAllText(appVersionFile) != version)
             {
                 File.WriteAllText(config.applicationDataPath + sep + "startuppath.txt",
@@ -244,7 +244,7 @@ namespace Zenronor
                 throw e;
         }
 
-        void NotifyUserMessage(Messagedata.Setting setting, ChatObject targetChat, string senderName, string message) {
+        void NotifyUserMessage(Setting setting, ChatObject targetChat, string senderName, string message) {
             if (IsInForeground() && overview.chat.IsChatting(targetChat))
                 return;
 

@@ -92,6 +92,10 @@ namespace Zenronor
             applicationDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Zenronor",
             programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\Zenronor",
             updaterPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Zenronor\Updater.exe",
+            chatServer = "chat.example",
+            chatPort = 9752,
+            updateServer = "updates.example",
+            callServer = "calls.example",
             downloadPath = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders", "{374DE290-123F-4565-9164-39C4925E467B}", string.Empty).ToString() + @"\Zenronor"
         };
 

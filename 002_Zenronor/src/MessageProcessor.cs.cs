@@ -218,7 +218,7 @@ namespace Zenronor
                     }
 
                     // restore call state
-                    callInfo.ActiveUsers[message.Sender.Id] = CallInfo.CallUserState.CONNECTED;
+                    callInfo.ActiveUsers[message.Sender.Id] = 1;
 
                     // set call header in private chat
                     CallManager.SetCallHeader(message, ownUser);

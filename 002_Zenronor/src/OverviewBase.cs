@@ -101,7 +101,7 @@ namespace Zenronor
             // id.
             history = new History(config.applicationDataPath, OwnUser, ChatObjects);
 
-            callManager.Initialize(reader);
+            callManager.Initialize(reader, config.callServer);
             callManager.onCallStart += chatList.TriggerUpdate;
             callManager.onCallEnd += chatList.TriggerUpdate;
 
@@ -325,7 +325,7 @@ namespace Zenronor
                 Message message = chatEntry.Message;
                 overview.messageProcessor.WriteNewMessage(Main.ZenronorUser, new RequestUpdate(message.MessageId, accepted));
                 chatEntry.RemoveButtons();
-                ((Request)message.Metadata).State = accepted ? RequestUpdate.State.ACCEPTED : RequestUpdate.State.DECLINED;
+                ((Request)message.Metadata).State = accepted ? RequestUpdate.State.ACCEPTED : RequestUpdate.State.REJECTED;
                 overview.history.UpdateMessage(message);
             }
 

@@ -46,6 +46,12 @@ namespace Zenronor.Properties {
             }
         }
         
+        internal static System.Drawing.Icon Icon {
+            get {
+                return ((System.Drawing.Icon)(ResourceManager.GetObject("Icon", resourceCulture)));
+            }
+        }
+
         internal static System.IO.UnmanagedMemoryStream bellsound {
             get {
                 return ResourceManager.GetStream("bellsound", resourceCulture);

@@ -48,7 +48,7 @@ namespace Zenronor.Properties {
         
         internal static System.Drawing.Icon Icon {
             get {
-                return ((System.Drawing.Icon)(ResourceManager.GetObject("Icon", resourceCulture)));
+                return new System.Drawing.Icon(ResourceManager.GetStream("Icon", resourceCulture));
             }
         }
 

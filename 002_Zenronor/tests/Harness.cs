@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Zenronor.Messagedata;
+
+namespace Zenronor.Tests
+{
+    /// <summary>
+    /// Main as MainWindow's MainHandler drives it, with the window's effects recorded instead of shown.
+    /// </summary>
+    class TestMain : Main
+    {
+        public string UpdaterStarted;
+        public string AutologinShown;
+        public bool InForeground;
+        public readonly ConcurrentQueue<(string title, string message)> Notifications = new ConcurrentQueue<(string, string)>();
+        public readonly ConcurrentQueue<string> Errors = new ConcurrentQueue<string>();
+        public readonly Configuration Config;
+
+        public TestMain(Configuration config)
+        {
+            Config = config;
+        }
+
+        public TestOverview Overview => (TestOverview)overview;
+
+        protected override void QuitAndStartUpdater(string updaterPath) => UpdaterStarted = updaterPath;
+        protected override void ShowAutologin(string username) => AutologinShown = username;
+        protected override void NotifyUser(Action onHandle, string title, string message = " ") => Notifications.Enqueue((title, message));
+        protected override void FlashWindow() { }
+        protected override bool IsInForeground() => InForeground;
+        protected override Task<OverviewBase> InitializeOverview(SettingsManagement settings) => Task.FromResult<OverviewBase>(new TestOverview(settings));
+
+        protected override void Log(LogSeverity severity, string message)
+        {
+            if (severity == LogSeverity.ERROR) Errors.Enqueue(message);
+        }
+    }
+
+    /// <summary>
+    /// Overview's OverviewHandlers without the window: the input and chat log it wires up in Ready.
+    /// </summary>
+    class TestOverview : OverviewBase
+    {
+        public readonly InputBase Input = new InputBase();
+        public readonly TestChatLog ChatLog = new TestChatLog();
+
+        public TestOverview(SettingsManagement settings) : base(settings, new ChatListBase()) { }
+
+        public override Action DefaultNotificationHandler(ChatObject targetChat) => () => ChatLog.ActiveChat = targetChat;
+
+        public override void Ready()
+        {
+            InitializeInput(Input);
+            InitializeChatLog(ChatLog);
+            ChatLog.ActiveChat = Main.ZenronorUser;
+        }
+    }
+
+    class TestChatLog : ChatLogBase<TestEntry>
+    {
+        public readonly List<TestEntry> Entries = new List<TestEntry>();
+
+        public override TestEntry newChatEntry(Message message, ChatEntryBase.AuthorType authorType) => new TestEntry(message, authorType);
+        public override void AppendMessage(TestEntry chatEntry) { lock (Entries) Entries.Add(chatEntry); }
+        public override void PrependMessage(TestEntry chatEntry) { lock (Entries) Entries.Insert(0, chatEntry); }
+        public override void UpdateMessage(Message message, bool UpdateText, bool RemoveButtons) { }
+
+        /// <summary>The entry the chat log builds for a message now, with its buttons.</summary>
+        public TestEntry EntryFor(ChatObject chat, Message message) => GetChatEntries(chat).First(entry => entry.Message == message);
+    }
+
+    class TestEntry : ChatEntryBase
+    {
+        public readonly List<Button> Buttons = new List<Button>();
+
+        public TestEntry(Message message, AuthorType authorType) : base(message, authorType) { }
+
+        public override void SetSingleButton(Button button) { Buttons.Clear(); Buttons.Add(button); }
+        public override void SetTwoButtons(Button first, Button second) { Buttons.Clear(); Buttons.Add(first); Buttons.Add(second); }
+        public override void RemoveButtons() => Buttons.Clear();
+
+        public void Click(string text) => Buttons.First(button => button.text == text).handler(this);
+    }
+
+    static class Wait
+    {
+        /// <summary>Polls until the condition holds; fails the test after the timeout.</summary>
+        public static async Task For(Func<bool> condition, string what, int timeoutMs = 10000)
+        {
+            var start = DateTime.UtcNow;
+            while (!condition())
+            {
+                if ((DateTime.UtcNow - start).TotalMilliseconds > timeoutMs)
+                    throw new TimeoutException("Timed out waiting for " + what);
+                await Task.Delay(20);
+            }
+        }
+    }
+}

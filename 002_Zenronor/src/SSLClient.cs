@@ -125,7 +125,13 @@ namespace Zenronor
             int read = 0;
             while (read < 8)
             {
-                read += sslStream.Read(initialBuffer, read, 8 - read);
+                int n = sslStream.Read(initialBuffer, read, 8 - read);
+                if (n == 0)
+                {
+                    // The peer closed the stream.
+                    throw new EndOfStreamException();
+                }
+                read += n;
             }
 
             int id = BitConverter.ToInt32(initialBuffer, 0);

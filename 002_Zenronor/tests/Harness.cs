@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Zenronor.Messagedata;
+using Zenronor.Servers;
 
 namespace Zenronor.Tests
 {
@@ -84,6 +85,62 @@ namespace Zenronor.Tests
         public override void RemoveButtons() => Buttons.Clear();
 
         public void Click(string text) => Buttons.First(button => button.text == text).handler(this);
+    }
+
+    /// <summary>
+    /// The server stand-ins, started once on loopback for all tests; each test uses its own user names.
+    /// </summary>
+    static class Servers
+    {
+        public static readonly ChatServer Chat = new ChatServer(Program.LoadCertificate());
+        public static readonly int ChatPort = Chat.Start();
+        public static readonly int UpdatePort = StartUpdateServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates"));
+        public static readonly CallServer Call = StartCallServer();
+
+        public static int StartUpdateServer(string folder) => new UpdateServer(Program.LoadCertificate(), folder).Start();
+
+        static CallServer StartCallServer()
+        {
+            var server = new CallServer();
+            server.Start();
+            return server;
+        }
+
+        /// <summary>Settings as MainWindow sets them, pointed at this machine and a fresh data folder.</summary>
+        public static Configuration NewConfig(int? updatePort = null)
+        {
+            string dir = TestPaths.NewFolder();
+            return new Configuration
+            {
+                applicationDataPath = Path.Combine(dir, "data"),
+                programDataPath = Path.Combine(dir, "program"),
+                updaterPath = Path.Combine(dir, "data", "Updater.exe"),
+                downloadPath = Path.Combine(dir, "downloads"),
+                chatServer = "localhost",
+                chatPort = ChatPort,
+                updateServer = "localhost:" + (updatePort ?? UpdatePort),
+                callServer = "127.0.0.1"
+            };
+        }
+
+        /// <summary>A started client on its own data folder, as MainWindow starts it.</summary>
+        public static async Task<TestMain> StartClient(Configuration config = null)
+        {
+            var main = new TestMain(config ?? NewConfig());
+            await main.Run(main.Config);
+            return main;
+        }
+
+        /// <summary>A started client with a newly registered, signed-in user.</summary>
+        public static async Task<TestMain> SignedIn(string name)
+        {
+            TestMain main = await StartClient();
+            if (!await main.RegisterUser(name)) throw new InvalidOperationException("register " + name);
+            await Wait.For(() => main.overview?.chatList.friends.ContainsKey(0) == true, "friend list of " + name);
+            return main;
+        }
+
+        public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
     }
 
     static class Wait

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+using AccessRequest = Zenronor.Messagedata.AccessRequest;
+
+namespace Zenronor.Tests
+{
+    public class SignInTests
+    {
+        [Fact]
+        public async Task StartCreatesKeysAndSettingsChecksForUpdatesAndSignsInTheLastUser()
+        {
+            Configuration config = Servers.NewConfig();
+            string name = Servers.UniqueName("start");
+            TestMain first = await Servers.StartClient(config);
+            foreach (string file in new[] { "private.ssl", "public.ssl", "settings.xml", "appversion.txt", "Updater.exe" })
+                Assert.True(File.Exists(Path.Combine(config.applicationDataPath, file)), file);
+            Assert.Null(first.UpdaterStarted);
+            Assert.True(await first.RegisterUser(name));
+
+            TestMain restarted = await Servers.StartClient(config);
+            Assert.Equal(name, restarted.AutologinShown);
+            Assert.Equal(name, restarted.overview.OwnUser.Name);
+        }
+
+        [Fact]
+        public async Task NewerVersionOnTheUpdateServerStartsTheUpdater()
+        {
+            string folder = TestPaths.NewFolder();
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            File.WriteAllText(Path.Combine(folder, "appversion.txt"), "9.99");
+            Configuration config = Servers.NewConfig(Servers.StartUpdateServer(folder));
+
+            TestMain main = await Servers.StartClient(config);
+
+            Assert.Equal(config.updaterPath, main.UpdaterStarted);
+        }
+
+        [Fact]
+        public async Task RegisterSignsInAndATakenNameFails()
+        {
+            string name = Servers.UniqueName("reg");
+            TestMain main = await Servers.SignedIn(name);
+            Assert.Equal(name, main.overview.OwnUser.Name);
+            Assert.Same(Main.ZenronorUser, main.overview.chatList.friends[0]);
+
+            TestMain other = await Servers.StartClient();
+            Assert.False(await other.RegisterUser(name));
+        }
+
+        [Fact]
+        public async Task LogInResults()
+        {
+            string name = Servers.UniqueName("login");
+            TestMain registered = await Servers.SignedIn(name);
+            Assert.Equal(Main.AuthenticationResult.SUCCESS, await registered.Authenticate(name));
+
+            TestMain stranger = await Servers.StartClient();
+            Assert.Equal(Main.AuthenticationResult.NO_SUCH_ACCOUNT, await stranger.Authenticate(Servers.UniqueName("nobody")));
+
+            string userDir = Path.Combine(stranger.Config.applicationDataPath, name);
+            Directory.CreateDirectory(userDir);
+            var wrongKeys = Sodium.PublicKeyBox.GenerateKeyPair();
+            File.WriteAllBytes(Path.Combine(userDir, "private.ssl"), wrongKeys.PrivateKey);
+            File.WriteAllBytes(Path.Combine(userDir, "public.ssl"), wrongKeys.PublicKey);
+            Assert.Equal(Main.AuthenticationResult.INVALID_KEYS, await stranger.Authenticate(name));
+        }
+
+        /// <summary>Answers the newest access request on the signed-in device with its Accept or Decline button.</summary>
+        static async Task AnswerAccessRequest(TestMain device, string button)
+        {
+            TestOverview overview = device.Overview;
+            Message request = null;
+            await Wait.For(() => (request = overview.chat.chatLog[Main.ZenronorUser].Values.LastOrDefault(m => m.Metadata is AccessRequest access && access.State == Zenronor.Messagedata.RequestUpdate.State.NO_ACTION)) != null, "access request");
+            overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click(button);
+        }
+
+        [Fact]
+        public async Task AccessFromANewDeviceIsGrantedOrDenied()
+        {
+            string name = Servers.UniqueName("access");
+            TestMain firstDevice = await Servers.SignedIn(name);
+
+            TestMain secondDevice = await Servers.StartClient();
+            Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_POSSIBLE, await secondDevice.Authenticate(name));
+            await secondDevice.SendAccessRequest(name);
+            Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_PENDING, await secondDevice.Authenticate(name));
+            await AnswerAccessRequest(firstDevice, "Accept");
+            Main.AuthenticationResult result = Main.AuthenticationResult.ACCESS_REQUEST_PENDING;
+            await Wait.For(() => result != Main.AuthenticationResult.ACCESS_REQUEST_PENDING
+                || (result = secondDevice.Authenticate(name).Result) != Main.AuthenticationResult.ACCESS_REQUEST_PENDING, "access granted");
+            Assert.Equal(Main.AuthenticationResult.SUCCESS, result);
+            Assert.Equal(name, secondDevice.overview.OwnUser.Name);
+
+            TestMain thirdDevice = await Servers.StartClient();
+            Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_POSSIBLE, await thirdDevice.Authenticate(name));
+            await thirdDevice.SendAccessRequest(name);
+            await AnswerAccessRequest(firstDevice, "Decline");
+            await Wait.For(() => (result = thirdDevice.Authenticate(name).Result) != Main.AuthenticationResult.ACCESS_REQUEST_PENDING, "access denied");
+            Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_DENIED, result);
+        }
+    }
+}

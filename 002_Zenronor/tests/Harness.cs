@@ -92,6 +92,12 @@ namespace Zenronor.Tests
     /// </summary>
     static class Servers
     {
+        static Servers()
+        {
+            // Every connection's Reader blocks a pool thread for its whole life, and each test opens many.
+            System.Threading.ThreadPool.SetMinThreads(200, 200);
+        }
+
         public static readonly ChatServer Chat = new ChatServer(Program.LoadCertificate());
         public static readonly int ChatPort = Chat.Start();
         public static readonly int UpdatePort = StartUpdateServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates"));

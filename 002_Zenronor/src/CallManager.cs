@@ -169,6 +169,7 @@ namespace Zenronor
 
         private void EndActiveCall()
         {
+            ActiveCall.Info.MarkEnded();
             ActiveCall.End();
             ActiveCall = null;
             onCallEnd?.Invoke();

@@ -39,7 +39,7 @@ namespace Zenronor
         {
             // When the own user is the only admin and others remain, leaving is refused with a
             // local notice. A sole member may leave.
-            if (group.Admin && group.Admins.Count == 1 && group.Members.Count > 1)
+            if (group.Admin && group.Admins.Count == 1 && group.Members.Count > 0)
             {
                 messageProcessor.WriteZenronorMessage($"You cannot leave the group '{group.Name}', because you are the only admin!");
                 return;

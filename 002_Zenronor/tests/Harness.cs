@@ -141,6 +141,12 @@ namespace Zenronor.Tests
         }
 
         public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        /// <summary>
+        /// Every client's Reader keeps a pool thread reading; with the pool's few default threads, the many
+        /// clients of a test run starve it and every await stalls for seconds.
+        /// </summary>
+        static Servers() => System.Threading.ThreadPool.SetMinThreads(200, 200);
     }
 
     static class Wait

@@ -27,13 +27,6 @@ namespace Zenronor.Tests
             main.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
         }
 
-        static async Task MakeFriends(TestMain a, TestMain b)
-        {
-            a.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = b.overview.OwnUser.Id, name = b.overview.OwnUser.Name });
-            await AcceptRequest<FriendRequest>(b);
-            await Wait.For(() => a.overview.chatList.friends.ContainsKey(b.overview.OwnUser.Id) && b.overview.chatList.friends.ContainsKey(a.overview.OwnUser.Id), "friendship");
-        }
-
         /// <summary>Waits for the incoming call in the callee's chat and answers it with the entry's button.</summary>
         static async Task<Message> Answer(TestMain callee, ChatObject chat, string button)
         {
@@ -52,7 +45,7 @@ namespace Zenronor.Tests
         {
             TestMain[] users = await Task.WhenAll(Servers.SignedIn(Servers.UniqueName("caller")), Servers.SignedIn(Servers.UniqueName("callee")));
             TestMain caller = users[0], callee = users[1];
-            await MakeFriends(caller, callee);
+            await Servers.MakeFriends(caller, callee);
 
             await caller.overview.InitiateCall(Chat(caller, callee));
             Message invitation = Calls(caller).ActiveCall.Message;
@@ -85,7 +78,7 @@ namespace Zenronor.Tests
             await Wait.For(() => (group = admin.overview.chatList.groups.Values.FirstOrDefault(g => g.Name == name)) != null, "group");
             foreach (TestMain member in members)
             {
-                await MakeFriends(admin, member);
+                await Servers.MakeFriends(admin, member);
                 admin.overview.groupManagement.InviteUserToGroup(group, Chat(admin, member));
                 await AcceptRequest<GroupRequest>(member);
                 await Wait.For(() => member.overview.chatList.groups.ContainsKey(group.Id), "group membership");

@@ -44,8 +44,8 @@ namespace Zenronor.Tests
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));
             TestMain carol = await Servers.SignedIn(Servers.UniqueName("carol"));
-            await MakeFriends(alice, bob);
-            await MakeFriends(carol, bob);
+            await Servers.MakeFriends(alice, bob);
+            await Servers.MakeFriends(carol, bob);
             SettingsManagement aliceSettings = alice.settingsManagement.loadSetting(alice.overview.OwnUser);
             Setting setting = aliceSettings.Setting;
             setting.NotifyOnFriendOnline = true;
@@ -71,8 +71,8 @@ namespace Zenronor.Tests
             TestMain admin = await Servers.SignedIn(Servers.UniqueName("admin"));
             TestMain member = await Servers.SignedIn(Servers.UniqueName("member"));
             TestMain refuser = await Servers.SignedIn(Servers.UniqueName("refuser"));
-            await MakeFriends(admin, member);
-            await MakeFriends(admin, refuser);
+            await Servers.MakeFriends(admin, member);
+            await Servers.MakeFriends(admin, refuser);
             GroupManagement management = admin.overview.groupManagement;
 
             string name = Servers.UniqueName("team");
@@ -141,12 +141,5 @@ namespace Zenronor.Tests
         /// <summary>Waits until the server has taken the answer to the request.</summary>
         static Task Answered(TestMain main, Message request) =>
             Wait.For(() => Log(main, Main.ZenronorUser).Any(m => m.MessageId > 0 && m.Metadata is RequestUpdate update && update.ReferencedMessageId == request.MessageId), "answer taken");
-
-        static async Task MakeFriends(TestMain from, TestMain to)
-        {
-            from.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = Id(to), name = Name(to) });
-            await Answer<FriendRequest>(to, "Accept");
-            await Wait.For(() => from.overview.chatList.friends.ContainsKey(Id(to)) && to.overview.chatList.friends.ContainsKey(Id(from)), "friends");
-        }
     }
 }

@@ -146,13 +146,18 @@ namespace Zenronor.Tests
             return main;
         }
 
-        public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+        /// <summary>a asks b for friendship from the chat list, b accepts the system user's request with its button.</summary>
+        public static async Task MakeFriends(TestMain a, TestMain b)
+        {
+            User other = b.overview.OwnUser;
+            a.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = other.Id, name = other.Name });
+            Message request = null;
+            await Wait.For(() => (request = b.overview.chat.chatLog[Main.ZenronorUser].Values.LastOrDefault(m => m.Metadata is FriendRequest r && r.State == RequestUpdate.State.NO_ACTION)) != null, "friend request");
+            b.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
+            await Wait.For(() => a.overview.chatList.friends.ContainsKey(other.Id) && b.overview.chatList.friends.ContainsKey(a.overview.OwnUser.Id), "friendship");
+        }
 
-        /// <summary>
-        /// Every client's Reader keeps a pool thread reading; with the pool's few default threads, the many
-        /// clients of a test run starve it and every await stalls for seconds.
-        /// </summary>
-        static Servers() => System.Threading.ThreadPool.SetMinThreads(200, 200);
+        public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
     }
 
     static class Wait

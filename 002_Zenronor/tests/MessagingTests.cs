@@ -14,17 +14,6 @@ namespace Zenronor.Tests
 {
     public class MessagingTests
     {
-        /// <summary>a asks b for friendship from the chat list, b accepts the system user's request.</summary>
-        static async Task MakeFriends(TestMain a, TestMain b)
-        {
-            User other = b.overview.OwnUser;
-            a.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = other.Id, name = other.Name });
-            Message request = null;
-            await Wait.For(() => (request = Find(b, Main.ZenronorUser, m => m.Metadata is FriendRequest)) != null, "friend request");
-            b.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
-            await Wait.For(() => a.overview.chatList.friends.ContainsKey(other.Id) && b.overview.chatList.friends.ContainsKey(a.overview.OwnUser.Id), "friendship");
-        }
-
         /// <summary>The other client's user as this client knows it.</summary>
         static User Friend(TestMain main, TestMain other) => main.overview.chatList.friends[other.overview.OwnUser.Id];
 
@@ -48,7 +37,7 @@ namespace Zenronor.Tests
         {
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
-            await MakeFriends(alice, bob);
+            await Servers.MakeFriends(alice, bob);
 
             alice.Overview.Input.ActiveChat = Friend(alice, bob);
             alice.Overview.Input.SendText("hello bob");
@@ -68,7 +57,7 @@ namespace Zenronor.Tests
         {
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
-            await MakeFriends(alice, bob);
+            await Servers.MakeFriends(alice, bob);
             SettingsManagement bobSettings = bob.settingsManagement.loadSetting(bob.overview.OwnUser);
             Setting setting = bobSettings.Setting;
             setting.UseMessageCenter = setting.ShowMessageContent = true;
@@ -96,7 +85,7 @@ namespace Zenronor.Tests
         {
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
-            await MakeFriends(alice, bob);
+            await Servers.MakeFriends(alice, bob);
             User aliceAtBob = Friend(bob, alice);
             string downloads = Path.Combine(bob.Config.downloadPath, bob.overview.OwnUser.Name);
             string folder = TestPaths.NewFolder();
@@ -136,7 +125,7 @@ namespace Zenronor.Tests
             string name = Servers.UniqueName("alice");
             TestMain alice = await Servers.SignedIn(name);
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
-            await MakeFriends(alice, bob);
+            await Servers.MakeFriends(alice, bob);
             bob.Overview.Input.ActiveChat = Friend(bob, alice);
             foreach (string text in new[] { "one", "two", "three" })
                 bob.Overview.Input.SendText(text);
@@ -183,7 +172,7 @@ namespace Zenronor.Tests
         {
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));
             TestMain bob = await Servers.SignedIn(Servers.UniqueName("bob"));
-            await MakeFriends(alice, bob);
+            await Servers.MakeFriends(alice, bob);
             bool reachable = true;
             alice.ConnectionState += state => reachable = state;
             alice.Overview.Input.ActiveChat = Friend(alice, bob);

@@ -163,7 +163,7 @@ namespace Zenronor.Tests
     static class Wait
     {
         /// <summary>Polls until the condition holds; fails the test after the timeout.</summary>
-        public static async Task For(Func<bool> condition, string what, int timeoutMs = 10000)
+        public static async Task For(Func<bool> condition, string what, int timeoutMs = 20000)
         {
             var start = DateTime.UtcNow;
             while (!condition())

@@ -46,6 +46,8 @@ namespace Zenronor.Tests
             TestMain main = await Servers.SignedIn(name);
             Assert.Equal(name, main.overview.OwnUser.Name);
             Assert.Same(Main.ZenronorUser, main.overview.chatList.friends[0]);
+            // The signed-in client answers the server's own ping.
+            Assert.True(await Servers.Chat.Ping() > 0);
 
             TestMain other = await Servers.StartClient();
             Assert.False(await other.RegisterUser(name));

@@ -16,15 +16,8 @@ namespace Zenronor.Tests
         static async Task<Message> Find(TestMain main, ChatObject chat, Func<Metadata, bool> check, string what)
         {
             Message found = null;
-            await Wait.For(() => main.overview.chat.chatLog.TryGetValue(chat, out var log)
-                && (found = log.Values.FirstOrDefault(m => check(m.Metadata))) != null, what);
+            await Wait.For(() => (found = Chats.Log(main, chat).FirstOrDefault(m => check(m.Metadata))) != null, what);
             return found;
-        }
-
-        static async Task AcceptRequest<T>(TestMain main) where T : Request
-        {
-            Message request = await Find(main, Main.ZenronorUser, m => m is T r && r.State == RequestUpdate.State.NO_ACTION, typeof(T).Name);
-            main.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
         }
 
         /// <summary>Waits for the incoming call in the callee's chat and answers it with the entry's button.</summary>
@@ -80,7 +73,7 @@ namespace Zenronor.Tests
             {
                 await Servers.MakeFriends(admin, member);
                 admin.overview.groupManagement.InviteUserToGroup(group, Chat(admin, member));
-                await AcceptRequest<GroupRequest>(member);
+                await Chats.AnswerRequest<GroupRequest>(member, "Accept");
                 await Wait.For(() => member.overview.chatList.groups.ContainsKey(group.Id), "group membership");
             }
             await Wait.For(() => users.All(user => ((Group)user.overview.ChatObjects[group.Id]).Members.Count == 2), "members known");

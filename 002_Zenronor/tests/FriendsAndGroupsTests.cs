@@ -26,11 +26,11 @@ namespace Zenronor.Tests
             Assert.Equal(Id(bob), found.id);
             Assert.Equal(Name(bob), found.name);
             alice.overview.chatList.RequestFriend(found);
-            await Answer<FriendRequest>(bob, "Accept");
+            await Chats.AnswerRequest<FriendRequest>(bob, "Accept");
             await Wait.For(() => alice.overview.chatList.friends.ContainsKey(Id(bob)) && bob.overview.chatList.friends.ContainsKey(Id(alice)), "accepted friends");
 
             carol.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = Id(alice), name = Name(alice) });
-            await Answered(alice, await Answer<FriendRequest>(alice, "Decline"));
+            await Answered(alice, await Chats.AnswerRequest<FriendRequest>(alice, "Decline"));
 
             alice.overview.chatList.RemoveFriend(alice.overview.chatList.friends[Id(bob)]);
             await Wait.For(() => !alice.overview.chatList.friends.ContainsKey(Id(bob)) && !bob.overview.chatList.friends.ContainsKey(Id(alice)), "removed friends");
@@ -84,20 +84,20 @@ namespace Zenronor.Tests
             Assert.True(File.Exists(Path.Combine(keys, "private.ssl")) && File.Exists(Path.Combine(keys, "public.ssl")));
 
             management.InviteUserToGroup(group, admin.overview.chatList.friends[Id(member)]);
-            await Answer<GroupRequest>(member, "Accept");
+            await Chats.AnswerRequest<GroupRequest>(member, "Accept");
             Group joined = null;
             await Until(() => (joined = GroupOf(member, group.Id)) != null && group.Members.Any(u => u.Id == Id(member)), "member joined");
             admin.Overview.Input.ActiveChat = group;
             admin.Overview.Input.SendText("hello team");
-            await Wait.For(() => Log(member, joined).Any(m => m.Metadata.DisplayText == "hello team"), "group message read by the new member");
+            await Wait.For(() => Chats.Log(member, joined).Any(m => m.Metadata.DisplayText == "hello team"), "group message read by the new member");
 
             management.InviteUserToGroup(group, admin.overview.chatList.friends[Id(refuser)]);
-            await Answered(refuser, await Answer<GroupRequest>(refuser, "Decline"));
+            await Answered(refuser, await Chats.AnswerRequest<GroupRequest>(refuser, "Decline"));
 
             member.overview.groupManagement.KickUserFromGroup(joined, joined.Members.Single(u => u.Id == Id(admin)));
-            await Wait.For(() => Log(member, joined).Any(m => m.Metadata is GroupKick kick && kick.Failure), "refused kick");
+            await Wait.For(() => Chats.Log(member, joined).Any(m => m.Metadata is GroupKick kick && kick.Failure), "refused kick");
             management.LeaveGroup(group);
-            Assert.Contains(Log(admin, Main.ZenronorUser), m => m.Metadata.DisplayText.StartsWith("You cannot leave the group"));
+            Assert.Contains(Chats.Log(admin, Main.ZenronorUser), m => m.Metadata.DisplayText.StartsWith("You cannot leave the group"));
 
             User joiner = group.Members.Single();
             management.PromoteUser(group, joiner);
@@ -117,29 +117,12 @@ namespace Zenronor.Tests
         static string Name(TestMain main) => main.overview.OwnUser.Name;
         static Group GroupOf(TestMain main, int id) => main.overview.chatList.groups.TryGetValue(id, out Group group) ? group : null;
 
-        static Message[] Log(TestMain main, ChatObject chat)
-        {
-            if (!main.overview.chat.chatLog.TryGetValue(chat, out var log))
-                return new Message[0];
-            lock (log)
-                return log.Values.ToArray();
-        }
-
         /// <summary>Waits on a group's member lists, which a push refills in place while it is read.</summary>
         static Task Until(Func<bool> condition, string what) =>
             Wait.For(() => { try { return condition(); } catch (InvalidOperationException) { return false; } }, what);
 
-        /// <summary>Answers the newest open request of the kind with its Accept or Decline button.</summary>
-        static async Task<Message> Answer<T>(TestMain main, string button) where T : Request
-        {
-            Message request = null;
-            await Wait.For(() => (request = Log(main, Main.ZenronorUser).LastOrDefault(m => m.Metadata is T r && r.State == RequestUpdate.State.NO_ACTION)) != null, typeof(T).Name);
-            main.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click(button);
-            return request;
-        }
-
         /// <summary>Waits until the server has taken the answer to the request.</summary>
         static Task Answered(TestMain main, Message request) =>
-            Wait.For(() => Log(main, Main.ZenronorUser).Any(m => m.MessageId > 0 && m.Metadata is RequestUpdate update && update.ReferencedMessageId == request.MessageId), "answer taken");
+            Wait.For(() => Chats.Log(main, Main.ZenronorUser).Any(m => m.MessageId > 0 && m.Metadata is RequestUpdate update && update.ReferencedMessageId == request.MessageId), "answer taken");
     }
 }

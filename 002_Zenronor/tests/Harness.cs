@@ -151,13 +151,39 @@ namespace Zenronor.Tests
         {
             User other = b.overview.OwnUser;
             a.overview.chatList.RequestFriend(new ChatListBase.FriendSearchInfo { id = other.Id, name = other.Name });
-            Message request = null;
-            await Wait.For(() => (request = b.overview.chat.chatLog[Main.ZenronorUser].Values.LastOrDefault(m => m.Metadata is FriendRequest r && r.State == RequestUpdate.State.NO_ACTION)) != null, "friend request");
-            b.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
+            await Chats.AnswerRequest<FriendRequest>(b, "Accept");
             await Wait.For(() => a.overview.chatList.friends.ContainsKey(other.Id) && b.overview.chatList.friends.ContainsKey(a.overview.OwnUser.Id), "friendship");
         }
 
         public static string UniqueName(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+    }
+
+    static class Chats
+    {
+        /// <summary>The chat's messages now; a read that meets a concurrent change gives none, so a wait looks again.</summary>
+        public static Message[] Log(TestMain main, ChatObject chat)
+        {
+            if (!main.overview.chat.chatLog.TryGetValue(chat, out var log))
+                return new Message[0];
+            try
+            {
+                lock (log)
+                    return log.Values.ToArray();
+            }
+            catch (InvalidOperationException)
+            {
+                return new Message[0];
+            }
+        }
+
+        /// <summary>Answers the newest open request of the kind with its Accept or Decline button.</summary>
+        public static async Task<Message> AnswerRequest<T>(TestMain main, string button) where T : Request
+        {
+            Message request = null;
+            await Wait.For(() => (request = Log(main, Main.ZenronorUser).LastOrDefault(m => m.Metadata is T r && r.State == RequestUpdate.State.NO_ACTION)) != null, typeof(T).Name);
+            main.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click(button);
+            return request;
+        }
     }
 
     static class Wait

@@ -6,7 +6,6 @@ using Xunit;
 using AccessRequest = Zenronor.Messagedata.AccessRequest;
 using EncryptedBinaryContent = Zenronor.Messagedata.EncryptedBinaryContent;
 using EncryptedFileContent = Zenronor.Messagedata.EncryptedFileContent;
-using FriendRequest = Zenronor.Messagedata.FriendRequest;
 using MessageFile = Zenronor.Messagedata.File;
 using RequestUpdate = Zenronor.Messagedata.RequestUpdate;
 
@@ -18,17 +17,7 @@ namespace Zenronor.Tests
         static User Friend(TestMain main, TestMain other) => main.overview.chatList.friends[other.overview.OwnUser.Id];
 
         /// <summary>The newest message of the chat that matches, or null.</summary>
-        static Message Find(TestMain main, ChatObject chat, Func<Message, bool> match)
-        {
-            try
-            {
-                return main.overview.chat.chatLog.TryGetValue(chat, out var log) ? log.Values.LastOrDefault(match) : null;
-            }
-            catch (InvalidOperationException)
-            {
-                return null; // changed while read: look again
-            }
-        }
+        static Message Find(TestMain main, ChatObject chat, Func<Message, bool> match) => Chats.Log(main, chat).LastOrDefault(match);
 
         static Message FindText(TestMain main, ChatObject chat, string text) => Find(main, chat, m => m.Metadata.DisplayText == text);
 
@@ -139,9 +128,7 @@ namespace Zenronor.Tests
             Setting setting = phoneSettings.Setting;
             setting.NumberOfMessagesFromHistory = 1;
             phoneSettings.storeSetting(setting);
-            Message request = null;
-            await Wait.For(() => (request = Find(alice, Main.ZenronorUser, m => m.Metadata is AccessRequest access && access.State == RequestUpdate.State.NO_ACTION)) != null, "access request");
-            alice.Overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click("Accept");
+            Message request = await Chats.AnswerRequest<AccessRequest>(alice, "Accept");
             await Wait.For(() => Find(alice, Main.ZenronorUser, m => m.Metadata is RequestUpdate answer && answer.ReferencedMessageId == request.MessageId && m.MessageId > 0) != null, "access granted");
             Assert.Equal(Main.AuthenticationResult.SUCCESS, await phone.Authenticate(name));
             User bobAtPhone = Friend(phone, bob);

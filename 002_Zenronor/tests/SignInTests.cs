@@ -71,15 +71,6 @@ namespace Zenronor.Tests
             Assert.Equal(Main.AuthenticationResult.INVALID_KEYS, await stranger.Authenticate(name));
         }
 
-        /// <summary>Answers the newest access request on the signed-in device with its Accept or Decline button.</summary>
-        static async Task AnswerAccessRequest(TestMain device, string button)
-        {
-            TestOverview overview = device.Overview;
-            Message request = null;
-            await Wait.For(() => (request = overview.chat.chatLog[Main.ZenronorUser].Values.LastOrDefault(m => m.Metadata is AccessRequest access && access.State == Zenronor.Messagedata.RequestUpdate.State.NO_ACTION)) != null, "access request");
-            overview.ChatLog.EntryFor(Main.ZenronorUser, request).Click(button);
-        }
-
         [Fact]
         public async Task AccessFromANewDeviceIsGrantedOrDenied()
         {
@@ -90,7 +81,7 @@ namespace Zenronor.Tests
             Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_POSSIBLE, await secondDevice.Authenticate(name));
             await secondDevice.SendAccessRequest(name);
             Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_PENDING, await secondDevice.Authenticate(name));
-            await AnswerAccessRequest(firstDevice, "Accept");
+            await Chats.AnswerRequest<AccessRequest>(firstDevice, "Accept");
             Main.AuthenticationResult result = Main.AuthenticationResult.ACCESS_REQUEST_PENDING;
             await Wait.For(() => result != Main.AuthenticationResult.ACCESS_REQUEST_PENDING
                 || (result = secondDevice.Authenticate(name).Result) != Main.AuthenticationResult.ACCESS_REQUEST_PENDING, "access granted");
@@ -100,7 +91,7 @@ namespace Zenronor.Tests
             TestMain thirdDevice = await Servers.StartClient();
             Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_POSSIBLE, await thirdDevice.Authenticate(name));
             await thirdDevice.SendAccessRequest(name);
-            await AnswerAccessRequest(firstDevice, "Decline");
+            await Chats.AnswerRequest<AccessRequest>(firstDevice, "Decline");
             await Wait.For(() => (result = thirdDevice.Authenticate(name).Result) != Main.AuthenticationResult.ACCESS_REQUEST_PENDING, "access denied");
             Assert.Equal(Main.AuthenticationResult.ACCESS_REQUEST_DENIED, result);
         }

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -19,15 +18,13 @@ using Sodium;
 
 namespace Zenronor.Servers
 {
-    public partial class ChatServer
+    public partial class ChatServer : TlsServer
     {
         /// <summary>
         /// Length of the random call header part that call_invitation hands out (see CallServer).
         /// </summary>
         internal const int CallTokenLength = 16;
 
-        private readonly X509Certificate2 certificate;
-        private TcpListener listener;
         private readonly object sync = new object();
         private readonly List<Connection> connections = new List<Connection>();
 
@@ -115,25 +112,13 @@ namespace Zenronor.Servers
         private long nextMessageId = 1;
         private int nextRequestId = 1;
 
-        public ChatServer(X509Certificate2 certificate)
+        public ChatServer(X509Certificate2 certificate) : base(certificate)
         {
-            this.certificate = certificate;
         }
 
-        /// <summary>
-        /// Listens on 127.0.0.1 at the given port (0 picks a free one) and returns the port.
-        /// </summary>
-        public int Start(int port = 0)
+        public override void Stop()
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Task.Run(Accept);
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
+            base.Stop();
             DropConnections();
         }
 
@@ -170,22 +155,10 @@ namespace Zenronor.Servers
             return answers.Count(answer => answer);
         }
 
-        private async Task Accept()
+        protected override void Serve(TcpClient tcp)
         {
-            while (true)
-            {
-                TcpClient tcp;
-                try
-                {
-                    tcp = await listener.AcceptTcpClientAsync();
-                }
-                catch
-                {
-                    return;
-                }
-                var connection = new Connection(this, tcp);
-                new Thread(connection.Run) { IsBackground = true }.Start();
-            }
+            var connection = new Connection(this, tcp);
+            new Thread(connection.Run) { IsBackground = true }.Start();
         }
 
         private void Connected(Connection connection)

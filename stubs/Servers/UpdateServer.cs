@@ -5,7 +5,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -15,53 +14,22 @@ using System.Threading.Tasks;
 
 namespace Zenronor.Servers
 {
-    public class UpdateServer
+    public class UpdateServer : TlsServer
     {
         private static readonly string[] servedFiles = { "appversion.txt", "updaterversion.txt", "Updater.exe" };
-        private readonly X509Certificate2 certificate;
         private readonly string folder;
-        private TcpListener listener;
 
-        public UpdateServer(X509Certificate2 certificate, string folder)
+        public UpdateServer(X509Certificate2 certificate, string folder) : base(certificate)
         {
-            this.certificate = certificate;
             this.folder = folder;
         }
 
-        /// <summary>
-        /// Listens on 127.0.0.1 at the given port (0 picks a free one) and returns the port.
-        /// </summary>
-        public int Start(int port = 0)
+        protected override void Serve(TcpClient tcp)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Task.Run(Accept);
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
+            Task.Run(() => Respond(tcp));
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
-        private async Task Accept()
-        {
-            while (true)
-            {
-                TcpClient tcp;
-                try
-                {
-                    tcp = await listener.AcceptTcpClientAsync();
-                }
-                catch
-                {
-                    return;
-                }
-                _ = Task.Run(() => Serve(tcp));
-            }
-        }
-
-        private void Serve(TcpClient tcp)
+        private void Respond(TcpClient tcp)
         {
             using (tcp)
             using (var ssl = new SslStream(tcp.GetStream(), false))

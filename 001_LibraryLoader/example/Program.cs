@@ -5,11 +5,11 @@ using LibraryLoader;
 
 // Writes the embedded zlib beside this program, then calls it through DllImport.
 Loader.targetDirectory = AppContext.BaseDirectory;
-Loader.PinDllImportLibrary(new AssemblyName("z"));
+Loader.PinDllImportLibrary(new AssemblyName("zcopy"));
 Console.WriteLine("zlib " + Marshal.PtrToStringAnsi(Zlib.zlibVersion()));
 
 static class Zlib
 {
-    [DllImport("z.so")]
+    [DllImport("zcopy.so")]
     public static extern IntPtr zlibVersion();
 }

@@ -65,7 +65,7 @@ namespace Zenronor
         private void Redraw()
         {
             ChatStack.Children.Clear();
-            foreach (ChatObject chatObject in @base.friends.Values.Cast<ChatObject>().Concat(@base.groups.Values).OrderByDescending(handlers.LastActivity))
+            foreach (ChatObject chatObject in @base.friends.Values.Cast<ChatObject>().Concat(@base.groups.Values).OrderByDescending(chat => chat.pinned).ThenByDescending(handlers.LastActivity))
             {
                 var entry = new ChatObjectListEntryControl(chatObject, handlers.IsActive(chatObject));
                 entry.MouseLeftButtonUp += (sender, e) => handlers.SwitchChat(chatObject);

@@ -57,7 +57,7 @@ namespace Zenronor
                 Messagedata.CallInfo callInfo = message.Metadata as Messagedata.CallInfo;
                 if (callInfo != null)
                 {
-                    if (callInfo.state == Messagedata.CallInfo.State.ACTIVE && callInfo.Target is User)
+                    if (callInfo.state == Messagedata.CallInfo.State.ACTIVE && callInfo.Target is User && chatmsg.authorType != ChatEntryBase.AuthorType.OWN)
                     {
                         SetRequestButton(chatmsg, Data.eventHandlers.HandleCallRequest);
                     }

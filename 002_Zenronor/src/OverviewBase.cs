@@ -141,6 +141,7 @@ namespace Zenronor
                     OnNotify?.Invoke(message.Sender, message.Sender.Name, message.Metadata.DisplayText);
                 }
             });
+            messageProcessor.OnNotify += (targetChat, title, text) => OnNotify?.Invoke(targetChat, title, text);
             messageProcessor.OnCallChange += ((long callMessageId, Message message) =>
             {
                 // For group calls the call entry is filed under the group. For direct calls it is

@@ -42,6 +42,8 @@ namespace Zenronor.Tests
 
             await caller.overview.InitiateCall(Chat(caller, callee));
             Message invitation = Calls(caller).ActiveCall.Message;
+            // Only the callee's entry gets Accept/Decline: Answer clicks them there.
+            Assert.Empty(caller.Overview.ChatLog.EntryFor(Chat(caller, callee), invitation).Buttons);
             Message declined = await Answer(callee, Chat(callee, caller), "Decline");
             await Wait.For(() => Calls(caller).ActiveCall == null && Ended(invitation) && Ended(declined), "declined call ended on both sides");
             Assert.Null(Calls(callee).ActiveCall);

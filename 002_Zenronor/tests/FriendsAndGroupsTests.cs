@@ -51,6 +51,11 @@ namespace Zenronor.Tests
             setting.NotifyOnFriendOnline = true;
             setting.UseMessageCenter = true;
             aliceSettings.storeSetting(setting);
+            // Carol's message center is on, so only her NotifyOnFriendOnline being off keeps the notice away.
+            SettingsManagement carolSettings = carol.settingsManagement.loadSetting(carol.overview.OwnUser);
+            Setting carolSetting = carolSettings.Setting;
+            carolSetting.UseMessageCenter = true;
+            carolSettings.storeSetting(carolSetting);
             var seen = new ConcurrentQueue<User.UserStatus>();
             carol.overview.chatList.OnStatusChange += user => { if (user.Id == Id(bob)) seen.Enqueue(user.Status); };
 

@@ -77,6 +77,11 @@ namespace Zenronor.Tests
             await Servers.MakeFriends(alice, bob);
             User aliceAtBob = Friend(bob, alice);
             string downloads = Path.Combine(bob.Config.downloadPath, bob.overview.OwnUser.Name);
+            SettingsManagement bobSettings = bob.settingsManagement.loadSetting(bob.overview.OwnUser);
+            Setting setting = bobSettings.Setting;
+            setting.UseMessageCenter = true;
+            bobSettings.storeSetting(setting);
+            string notice = "New message from " + alice.overview.OwnUser.Name;
             string folder = TestPaths.NewFolder();
             byte[] content = new byte[100000];
             new Random().NextBytes(content);
@@ -88,6 +93,7 @@ namespace Zenronor.Tests
             Message offered = null;
             await Wait.For(() => (offered = Find(bob, aliceAtBob, m => m.Metadata is EncryptedBinaryContent)) != null, "offered file");
             Assert.Equal("notes.txt", ((EncryptedFileContent)offered.Metadata).FileName);
+            await Wait.For(() => bob.Notifications.Any(n => n.title == notice + " offered a file"), "file notice");
             bob.Overview.ChatLog.EntryFor(aliceAtBob, offered).Click("Download");
             await Wait.For(() => offered.Metadata is MessageFile, "download");
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(downloads, "notes.txt")));
@@ -97,6 +103,7 @@ namespace Zenronor.Tests
             Message picture = null;
             await Wait.For(() => (picture = Find(bob, aliceAtBob, m => m.Metadata is MessageFile file && file.SentAsImage)) != null, "image downloaded");
             Assert.Equal(image, File.ReadAllBytes(((MessageFile)picture.Metadata).FilePath));
+            await Wait.For(() => bob.Notifications.Any(n => n.title == notice + " sent an image"), "image notice");
 
             alice.Overview.Input.SendFile(Path.Combine(folder, "later.txt"));
             Message later = null;

@@ -51,6 +51,7 @@ namespace Zenronor.Tests
 
             TestMain other = await Servers.StartClient();
             Assert.False(await other.RegisterUser(name));
+            Assert.DoesNotContain(new[] { "private.ssl", "public.ssl" }, file => File.Exists(Path.Combine(other.Config.applicationDataPath, name, file)));
         }
 
         [Fact]

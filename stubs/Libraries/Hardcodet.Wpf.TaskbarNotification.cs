@@ -54,7 +54,8 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public void ShowBalloonTip(string title, string message, BalloonIcon icon)
         {
-            notifyIcon.ShowBalloonTip(5000, title, message, (Forms.ToolTipIcon)icon);
+            // Windows Forms refuses an empty balloon text; the tray library shows the balloon anyway.
+            notifyIcon.ShowBalloonTip(5000, title, string.IsNullOrEmpty(message) ? " " : message, (Forms.ToolTipIcon)icon);
         }
 
         public void Dispose()

@@ -98,7 +98,7 @@ namespace LibraryLoader
             catch
             {
                 // An existing copy (e.g. one already loaded) is only used if it matches the embedded library
-                if (File.Exists(tempFile) && !FileHasContent(tempFile, content))
+                if (!File.Exists(tempFile) || !FileHasContent(tempFile, content))
                 {
                     throw new DllNotFoundException("Failed to write the native library \"" + tempFile + "\".");
                 }
@@ -164,8 +164,9 @@ namespace LibraryLoader
         public static void ThrowLastWin32Error()
         {
             // This must run straight after the failing SetLastError import, before other calls
-            // overwrite the code.
-            Marshal.ThrowExceptionForHR(Marshal.GetLastWin32Error());
+            // overwrite the code. Win32 codes are positive, so they are turned into HRESULTs,
+            // which ThrowExceptionForHR raises; code 0 stays 0 and raises nothing.
+            Marshal.ThrowExceptionForHR(Marshal.GetLastWin32Error() == 0 ? 0 : Marshal.GetHRForLastWin32Error());
         }
 
         /// <summary>

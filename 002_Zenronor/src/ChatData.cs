@@ -129,14 +129,17 @@ namespace Zenronor
             }
 
             // A duplicate id is logged and dropped, so listeners never get a second MessageAdd for
-            // the same id.
-            if (entries.ContainsKey(message.MessageId))
+            // the same id. The log is locked as UpdateMessage and InitializeChatLog lock it.
+            lock (entries)
             {
-                Main.Logger(Main.LogSeverity.WARN, $"Ignoring double AddMessage of the same message: for msg id {message.MessageId} from {message.Sender.Name} to {message.Receiver.Name} at:\n{Environment.StackTrace}");
-                return;
-            }
+                if (entries.ContainsKey(message.MessageId))
+                {
+                    Main.Logger(Main.LogSeverity.WARN, $"Ignoring double AddMessage of the same message: for msg id {message.MessageId} from {message.Sender.Name} to {message.Receiver.Name} at:\n{Environment.StackTrace}");
+                    return;
+                }
 
-            entries[message.MessageId] = message;
+                entries[message.MessageId] = message;
+            }
             if (chatObject.MaxMsgId < message.MessageId)
                 chatObject.MaxMsgId = message.MessageId;
 

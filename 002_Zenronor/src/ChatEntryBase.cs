@@ -78,7 +78,7 @@ namespace Zenronor
                 do
                 {
                     tokenized.Add(new TextToken { type = TextTokenType.BARE, text = messageText.Substring(nextIndexAfterMatch, match.Index - nextIndexAfterMatch) });
-                    tokenized.Add(new TextToken { type = TextTokenType.LINK, text = match.Value, info = match.Value.StartsWith("www.") ? "https://" + match.Value : match.Value });
+                    tokenized.Add(new TextToken { type = TextTokenType.LINK, text = match.Value, info = match.Value.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? "https://" + match.Value : match.Value });
                     nextIndexAfterMatch = match.Index + match.Length;
                     match = match.NextMatch();
                 } while (match.Success);

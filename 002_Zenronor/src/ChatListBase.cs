@@ -42,9 +42,11 @@ namespace Zenronor
         internal async Task UpdateFriendAsync(IStream stream)
         {
             int updatedFriendId = await stream.ReadInt32();
+            // The status is read even for an unknown id, so the stream stays in step.
+            var status = (User.UserStatus)(await stream.ReadInt32());
             if (friends.TryGetValue(updatedFriendId, out User friend))
             {
-                friend.Status = (User.UserStatus)(await stream.ReadInt32());
+                friend.Status = status;
                 OnStatusChange?.Invoke(friend);
             }
         }

@@ -241,9 +241,13 @@ namespace Zenronor {
 
         public void RedrawAllChats() => Dispatcher.Invoke(() => {
             // Dropping the cache makes the active chat rebuild now. Other chats rebuild when next
-            // shown.
+            // shown. The dropped viewers leave the container once the new one is in place.
+            var oldScrollViewers = LogScrollViewers.Values;
             LogScrollViewers = new Dictionary<ChatObject, ChatFlowDocumentScrollViewer>();
             UpdateDisplayedChat();
+            var container = (Panel) this.ChatMessagesScrollViewer.Parent;
+            foreach (var oldScrollViewer in oldScrollViewers)
+                container.Children.Remove(oldScrollViewer);
         });
 
         /// <summary>

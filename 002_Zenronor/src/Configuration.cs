@@ -8,11 +8,18 @@ namespace Zenronor
     {
         public Configuration() {
             if (Main.version.Contains("dev")) {
-                applicationDataPath += "-dev";
+                applicationDataPathSuffix = "-dev";
             }
         }
 
-        public string applicationDataPath;
+        // The constructor runs before an initializer assigns the path, so the suffix is added
+        // when the path is set.
+        private string applicationDataPathSuffix = "";
+        private string applicationDataPathValue;
+        public string applicationDataPath {
+            get { return applicationDataPathValue; }
+            set { applicationDataPathValue = value + applicationDataPathSuffix; }
+        }
         public string programDataPath;
         public string downloadPath;
         public string updaterPath;

@@ -57,7 +57,7 @@ namespace Zenronor
                 var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url)).AddFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
                 var notification = new NotificationCompat.Builder(this, "General")!
                     .SetAutoCancel(true)!
-                    .SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent))!
+                    .SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable))!
                     .SetContentTitle(message.GetNotification().Title)!
                     .SetSmallIcon(Resource.Drawable.fullicon)!
                     .SetContentText(message.GetNotification().Body)
@@ -80,9 +80,9 @@ namespace Zenronor
                     return;
                 }
 
-                // The recorded maximum replaces any earlier value, even a higher one, and also
-                // filters notifications still waiting in the delay window.
-                maxReadMsgIds[parsedReadMsg.ReadMsg.ChatId] = parsedReadMsg.ReadMsg.MaxReadChatMsgId;
+                // The recorded maximum only grows, so a late older receipt does not lower it. It
+                // also filters notifications still waiting in the delay window.
+                maxReadMsgIds[parsedReadMsg.ReadMsg.ChatId] = Math.Max(maxReadMsgIds.GetValueOrDefault(parsedReadMsg.ReadMsg.ChatId, long.MinValue), parsedReadMsg.ReadMsg.MaxReadChatMsgId);
                 // Extras fall back to long.MinValue for chat and long.MaxValue for message id, so
                 // notifications without these keys never match and are never cancelled.
                 foreach (var activeNotification in notificationManager.GetActiveNotifications().Where(n => parsedReadMsg.ReadMsg.ChatId == n.Notification!.Extras!.GetLong(NOTIFICATION_TARGET_CHAT_ID, long.MinValue)).Where(n => n.Notification!.Extras!.GetLong(NOTIFICATION_MESSAGE_ID, long.MaxValue) <= parsedReadMsg.ReadMsg.MaxReadChatMsgId))
@@ -119,6 +119,9 @@ namespace Zenronor
                     // and the first new one, and goes up by one per later message.
                     var count = summaryNotification.Extras!.GetInt(NotificationCount) + 1;
                     summaryNotification.Extras!.PutInt(NotificationCount, count);
+                    // The summary carries the newest message id, so a read receipt for older
+                    // messages does not cancel it along with unread children.
+                    summaryNotification.Extras!.PutLong(NOTIFICATION_MESSAGE_ID, parsedMessage.Message.Id);
                     summaryNotification.Extras!.PutCharSequence("android.title.big", string.Format(format, count));
                     var lines = summaryNotification.Extras!.GetCharSequenceArray("android.textLines")!.ToList();
                     // Newest text goes first; only the three most recent lines are kept, each cut
@@ -141,7 +144,7 @@ namespace Zenronor
                         .PutExtra(NotificationCount, 2);
                     summaryNotification = new NotificationCompat.Builder(this, "General")!
                         .SetAutoCancel(true)!
-                        .SetContentIntent(PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.UpdateCurrent))!
+                        .SetContentIntent(PendingIntent.GetActivity(this, (int)parsedMessage.Message.Chat.Id, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable))!
                         .SetSmallIcon(Resource.Drawable.fullicon)!
                         .SetContentText("bööh")!
                         .SetContentTitle("eisbär")!
@@ -170,7 +173,7 @@ namespace Zenronor
                     .PutExtra(NOTIFICATION_MESSAGE_ID, parsedMessage.Message.Id);
             var notificationChild = new NotificationCompat.Builder(this, "General")!
                 .SetAutoCancel(true)!
-                .SetContentIntent(PendingIntent.GetActivity(this, 0, intentChild, PendingIntentFlags.UpdateCurrent))!
+                .SetContentIntent(PendingIntent.GetActivity(this, hashMsgId(parsedMessage.Message.Id), intentChild, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable))!
                 .SetContentTitle(parsedMessage.Message.Sender!.Name + ": ")!
                 .SetSmallIcon(Resource.Drawable.fullicon)!
                 .SetContentText(parsedMessage.Message.GetText())!

@@ -295,7 +295,7 @@ namespace Zenronor
 
                     transaction.Commit();
 
-                    Gaps[gapStartId] = min;
+                    Gaps[gapStartId] = min - 1;
                 }
             }
         }
@@ -348,18 +348,18 @@ namespace Zenronor
 
         public async Task<bool> UpdateMessageId(long oldId, long newId, long timestamp)
         {
-            // MaxMessageId is raised before the rename runs, whether or not the rename takes
-            // effect.
-            var end = await MaxMessageId;
-
-            if (newId > end)
-            {
-                MaxMessageId = Task.FromResult(newId);
-            }
-
             using (await commandLock.LockAsync())
             using (var commandNewId = SqliteConnection.CreateCommand())
             {
+                // MaxMessageId is raised under the lock that AddMessages holds while it reads and
+                // publishes it, before the rename runs, whether or not the rename takes effect.
+                var end = await MaxMessageId;
+
+                if (newId > end)
+                {
+                    MaxMessageId = Task.FromResult(newId);
+                }
+
                 // If newId already exists, "or ignore" leaves the row untouched and reports zero
                 // rows. The copy stored under oldId is then deleted, and false tells the caller
                 // the message was already known under its new id.
@@ -395,6 +395,7 @@ namespace Zenronor
                 command.Parameters.AddWithValue("@minId", minId);
                 command.Parameters.AddWithValue("@maxId", maxId);
                 await command.ExecuteNonQueryAsync();
+                Gaps[minId] = maxId;
             }
         }
 

@@ -245,9 +245,9 @@ public partial class JS : WebView
             }
 
             var splitJS = builder.ToString();
-            if (!start && split)
+            if (!start && !split)
                 splitJS += "EndBatchOperation();";
-            else if (i > 1)
+            else if (start && !split && i > 1)
                 splitJS = "StartBatchOperation();" + splitJS + "EndBatchOperation();";
             else if (start && split)
                 splitJS = "StartBatchOperation();" + splitJS;

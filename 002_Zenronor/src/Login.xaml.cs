@@ -30,7 +30,10 @@ namespace Zenronor {
 				// The request is for the name currently in the box. The returned id is shown so
 				// the user can match it against the request on the authorised device.
 				string id = await this.Main.SendAccessRequest(this.AuthenticateNameBox.Text);
-				this.Dispatcher.Invoke(() => this.LoginErrorLabel.Text = $"Okay, I've asked { this.AuthenticateNameBox.Text } to grant you access to this account." + Environment.NewLine + "Now you just have to accept the request on an authorized device!" + Environment.NewLine + "Here is an ID to verify the request: " + id);
+				this.Dispatcher.Invoke(() => {
+					this.LoginErrorLabel.Text = $"Okay, I've asked { this.AuthenticateNameBox.Text } to grant you access to this account." + Environment.NewLine + "Now you just have to accept the request on an authorized device!" + Environment.NewLine + "Here is an ID to verify the request: " + id;
+					this.LoginErrorLabel.Visibility = Visibility.Visible;
+				});
 			}
 			// Both choices hide the Yes/No pair again, so it shows only while an access request is
 			// on offer.

@@ -90,9 +90,16 @@ namespace Zenronor
                 File.WriteAllBytes(config.applicationDataPath + sep + "public.ssl", deviceKeys.PublicKey);
             }
 
-            if (CheckForUpdate())
+            try
             {
-                QuitAndStartUpdater(config.updaterPath);
+                if (CheckForUpdate())
+                {
+                    QuitAndStartUpdater(config.updaterPath);
+                }
+            }
+            catch (WebException)
+            {
+                // Offline or the update host unreachable: start without updating.
             }
 
             settingsManagement = new SettingsManagement(config.applicationDataPath);
@@ -125,13 +132,16 @@ namespace Zenronor
                 if (previousUpdate > 0) {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://" + config.updateServer + "/Zenronor.php?" + previousUpdate);
                     request.UserAgent = "Zenronor Web Crawler";
-                    StreamReader reader = new StreamReader(request.GetResponse().GetResponseStream());
-                    var commitMessagesSinceUpdate = reader.ReadToEnd();
-                    File.WriteAllText(Environment.GetFolderPath(
-                         Environment.SpecialFolder.ApplicationData) + sep + "Zenronor" + sep + "filestoupdate.txt", 
-                         commitMessagesSinceUpdate);
-                    if(commitMessagesSinceUpdate.Length > 0)
-                        needRestart = true;
+                    using (WebResponse response = request.GetResponse())
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        var commitMessagesSinceUpdate = reader.ReadToEnd();
+                        File.WriteAllText(Environment.GetFolderPath(
+                             Environment.SpecialFolder.ApplicationData) + sep + "Zenronor" + sep + "filestoupdate.txt", 
+                             commitMessagesSinceUpdate);
+                        if(commitMessagesSinceUpdate.Length > 0)
+                            needRestart = true;
+                    }
                 }
             }
 
@@ -351,8 +361,9 @@ namespace Zenronor
                 {
                     return AuthenticationResult.INVALID_KEYS;
                 }
-                stream.Write(response);
+                // The flag is set first: the next data on this stream is the reply to this write.
                 stream.QueueStreamDataOnNextData();
+                await stream.Write(response);
                 id = await stream.ReadInt32();
             }
 

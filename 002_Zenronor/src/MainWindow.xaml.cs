@@ -125,7 +125,10 @@ namespace Zenronor
             {
                 if (t.IsFaulted)
                 {
-                    Dispatcher.Invoke(() => throw t.Exception);
+                    // Posted rather than invoked, so the exception is raised on the UI thread
+                    // instead of faulting this continuation unobserved.
+                    Dispatcher.BeginInvoke(new Action(() => throw t.Exception));
+                    return;
                 }
                 main.settingsManagement.updatedAppSettings += HandleAppSettings;
                 Dispatcher.Invoke(() =>

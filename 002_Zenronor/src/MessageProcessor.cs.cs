@@ -707,6 +707,7 @@ namespace Zenronor
                 {
                     // remove gap
                     await history.DeleteMessageGap(lastGap.Key);
+                    AllReceivedTaskSource.SetResult(true); // nothing to write, so the writer ends
                     continue;
                 }
 

@@ -257,12 +257,13 @@ namespace Zenronor
                             GenericStream stream = new GenericStream(this, msg.id);
                             string str = ascii.GetString(msg.payload);
                             // "ping" streams are never held.
-                            if (queue_new_streams && str != "ping")
+                            if (str != "ping")
                             {
                                 lock (newStreams)
                                 {
-                                    // This is checked again under the lock, because UnqueueStreams
-                                    // may have cleared the flag meanwhile.
+                                    // The flag is read under the lock, so a stream that arrives
+                                    // while UnqueueStreams flushes waits until the held ones are
+                                    // dispatched.
                                     if (queue_new_streams)
                                     {
                                         newStreams.Add((stream, str));

@@ -77,7 +77,7 @@ namespace Zenronor
                     // machineName, which is only used for the TCP connection.
                     sslStream.AuthenticateAsClient(serverName);
                 }
-                catch (AuthenticationException e)
+                catch (Exception e) when (e is AuthenticationException || e is IOException)
                 {
                     Console.WriteLine("Exception: {0}", e.Message);
                     if (e.InnerException != null)

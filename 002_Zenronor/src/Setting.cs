@@ -52,12 +52,13 @@ namespace Zenronor
 
         public void SetGroupSetting(Group group, GroupSetting setting)
         {
-            // An equal setting leaves the dictionary untouched.
-            if (!GroupSettings[group.Id].Equals(setting))
+            // An equal setting leaves the dictionary untouched. A group without an entry, or a
+            // missing dictionary, gets one.
+            if (GroupSettings?.TryGetValue(group.Id, out GroupSetting current) != true || !current.Equals(setting))
             {
                 // Struct copies share one dictionary. Writing into a new copy leaves the
                 // dictionary held by other Setting copies unchanged.
-                GroupSettings = new SerializableDictionary<int, GroupSetting>(GroupSettings);
+                GroupSettings = new SerializableDictionary<int, GroupSetting>(GroupSettings ?? new SerializableDictionary<int, GroupSetting>());
                 GroupSettings[group.Id] = setting;
             }
         }

@@ -44,9 +44,10 @@ namespace Zenronor
             {
 
                 XmlSerializer serializer = new XmlSerializer(typeof(AppSetting));
-                var stream = XmlReader.Create(p);
-                AppSetting = (AppSetting)serializer.Deserialize(stream);
-                stream.Close();
+                using (var stream = XmlReader.Create(p))
+                {
+                    AppSetting = (AppSetting)serializer.Deserialize(stream);
+                }
             }
             else
             {
@@ -105,9 +106,10 @@ namespace Zenronor
             {
 
                 XmlSerializer serializer = new XmlSerializer(typeof(Setting));
-                var stream = XmlReader.Create(p);
-                settings.Setting = (Setting)serializer.Deserialize(stream);
-                stream.Close();
+                using (var stream = XmlReader.Create(p))
+                {
+                    settings.Setting = (Setting)serializer.Deserialize(stream);
+                }
             }
             else
             {

@@ -34,6 +34,10 @@ namespace Zenronor {
             Manager = manager;
             SettingsManagement = settingsManagement;
             manager.onCallStart += handleCallStart;
+            // The timer raises Elapsed on a thread-pool thread, so the handler marshals onto
+            // the dispatcher itself. At 100 ms this redraws about ten times a second. It is
+            // subscribed once here, as the timer only runs between call start and call end.
+            redrawOverlayAndCallPanelTimer.Elapsed += (object sender, ElapsedEventArgs e) => { UpdateOverlayAndCallPanelLabels(); };
         }
 
         void handleCallStart() {
@@ -41,9 +45,6 @@ namespace Zenronor {
                 Call = Manager.ActiveCall;
                 window = Application.Current.MainWindow;
                 InitializeOverlay();
-                // The timer raises Elapsed on a thread-pool thread, so the handler marshals onto
-                // the dispatcher itself. At 100 ms this redraws about ten times a second.
-                redrawOverlayAndCallPanelTimer.Elapsed += (object sender, ElapsedEventArgs e) => { UpdateOverlayAndCallPanelLabels(); };
                 redrawOverlayAndCallPanelTimer.Start();
                 InitTransmission(SettingsManagement.Setting);
                 StackPanel.Visibility = Visibility.Visible;
@@ -59,7 +60,8 @@ namespace Zenronor {
                 // InitTransmission then applies the new mode, including its threshold.
                 DeinitTransmission(oldSettings);
                 InitTransmission(SettingsManagement.Setting);
-            } else if (SettingsManagement.Setting.VoiceChatActivationThreshold != oldSettings.VoiceChatActivationThreshold) {
+            } else if (SettingsManagement.Setting.VoiceChatActivationThreshold != oldSettings.VoiceChatActivationThreshold
+                && SettingsManagement.Setting.VoiceChatRecording == VoiceChatRecordingType.VoiceActivation) {
                 Call.VoiceActivationThreshold = SettingsManagement.Setting.VoiceChatActivationThreshold;
             }
 

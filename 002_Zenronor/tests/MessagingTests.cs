@@ -162,6 +162,24 @@ namespace Zenronor.Tests
         }
 
         [Fact]
+        public async Task FillingTheTopOfAGapKeepsTheRestOfItInMemoryAsOnDisk()
+        {
+            string dir = TestPaths.NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "alice"));
+            var alice = new User(1, "alice", new byte[0]);
+            var bob = new User(2, "bob", new byte[0]);
+            var chats = new System.Collections.Generic.Dictionary<int, ChatObject> { [1] = alice, [2] = bob };
+            var history = new History(dir, alice, chats);
+
+            await history.InsertMessageGap(101, 149);
+            await history.FillMessageGap(Enumerable.Range(130, 20).Select(id => new Message(id, bob, alice, id, id, new byte[] { 1 })), 101);
+
+            Assert.Equal(20, (await history.LoadMessagesBeforeId(bob, long.MaxValue, 50)).Count());
+            Assert.Equal(129, history.Gaps[101]);
+            Assert.Equal(history.Gaps, new History(dir, alice, chats).Gaps);
+        }
+
+        [Fact]
         public async Task MessageWrittenWhileTheServerIsAwayIsSentWhenThePingTimerSignsInAgain()
         {
             TestMain alice = await Servers.SignedIn(Servers.UniqueName("alice"));

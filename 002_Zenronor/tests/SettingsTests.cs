@@ -23,6 +23,14 @@ namespace Zenronor.Tests
             var reloaded = new SettingsManagement(dir).loadSetting(new User(5, "alice", new byte[0]));
             Assert.Equal("#FF00FF00", reloaded.Setting.GetGroupSetting(group).GetMessageColor(bob));
             Assert.Equal(setting.OwnColor, reloaded.Setting.OwnColor);
+
+            // A group without an entry yet, and a setting without any group entries.
+            var newGroup = new Group(8, "new", new byte[0], new byte[0], false);
+            setting.SetGroupSetting(newGroup, groupSetting);
+            Assert.Equal("#FF00FF00", setting.GetGroupSetting(newGroup).GetMessageColor(bob));
+            Setting empty = default(Setting);
+            empty.SetGroupSetting(newGroup, groupSetting);
+            Assert.Equal("#FF00FF00", empty.GetGroupSetting(newGroup).GetMessageColor(bob));
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Zenronor.Tests
     public class SignInTests
     {
         [Fact]
-        public async Task StartCreatesKeysAndSettingsChecksForUpdatesAndSignsInTheLastUser()
+        public async Task StartCreatesKeysAndSettingsChecksForUpdatesAndSignsInTheLastUserEvenOffline()
         {
             Configuration config = Servers.NewConfig();
             string name = Servers.UniqueName("start");
@@ -20,6 +20,8 @@ namespace Zenronor.Tests
             Assert.Null(first.UpdaterStarted);
             Assert.True(await first.RegisterUser(name));
 
+            // The restart signs in even with the update server away.
+            config.updateServer = "localhost:1";
             TestMain restarted = await Servers.StartClient(config);
             Assert.Equal(name, restarted.AutologinShown);
             Assert.Equal(name, restarted.overview.OwnUser.Name);

@@ -67,11 +67,12 @@ class MessageSender
                 {
                     // Tries a shared read/write open first and then read-only sharing. If both
                     // fail, the message is dropped from the batch and i is stepped back to match.
+                    // A missing file goes to the FileNotFoundException catch below instead.
                     try
                     {
                         fileState.file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     }
-                    catch (IOException)
+                    catch (IOException e) when (e is not FileNotFoundException)
                     {
                         try
                         {
@@ -192,7 +193,8 @@ class MessageSender
             for (int i = 0; i < Math.Min(fileStates.Length, reply.Datas.Count); i++)
             {
                 FileState? file = fileStates[i];
-                if (file is null || file.file is null)
+                // Entries the server did not accept have no storeHistory and are not uploaded.
+                if (file is null || file.file is null || reply.Datas[i].MsgId == 0)
                 {
                     continue;
                 }
@@ -236,7 +238,14 @@ class MessageSender
 
                 file.storeHistory();
             }
-
+        }
+        catch (Exception e)
+        {
+            Utils.Debug("Exception during file upload: " + e);
+            throw;
+        }
+        finally
+        {
             foreach (FileState? file in fileStates)
             {
                 if (file != null)
@@ -244,11 +253,6 @@ class MessageSender
                     await file.DisposeAsync();
                 }
             }
-        }
-        catch (Exception e)
-        {
-            Utils.Debug("Exception during file upload: " + e);
-            throw;
         }
     }
 }

@@ -49,10 +49,16 @@ public static class NotificationHandler
         {
             player.Play();
         }
+
+        public void Dispose()
+        {
+            player.Dispose();
+        }
     }
 
     public static void Start()
     {
+        player.Dispose();
         player = new AudioPlayer(Settings.ActiveSettings.NotificationSound);
     }
 
@@ -109,8 +115,8 @@ public static class NotificationHandler
         }
         else
         {
-            // When not logged in, the chat is opened from an OnLoggedIn handler. The handler is
-            // never removed, so it runs on every later login.
+            // When not logged in, the chat is opened from an OnLoggedIn handler. FinishedLogin
+            // clears OnLoggedIn before running it, so the handler runs only at the next login.
             AppSettings.ActiveSettings.NextLoginUser = currentUserName;
             ChatViewHandler.OnLoggedIn += () =>
             {

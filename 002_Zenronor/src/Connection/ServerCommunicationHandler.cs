@@ -58,8 +58,8 @@ public class ServerCommunicationHandler
     /// <exception cref="Exception">When websocket connection can't be established</exception>
     public async Task ConnectToServer()
     {
-        // Repeated calls are no-ops while a connection is up. The catch below clears the flag so
-        // the call can be retried.
+        // Repeated calls are no-ops while a connection is up. The catch below clears the flag and
+        // replaces the failed socket so the call can be retried.
         if (started) return;
         started = true;
 
@@ -80,6 +80,7 @@ public class ServerCommunicationHandler
             // Every stream still waiting on a reply gets the same error, so none of them waits
             // forever on a connection that never opened.
             started = false;
+            webSocket = new();
             var closedException = new ConnectionClosedException(e.Message);
             
             // Tell all pending streams that we failed to connect
@@ -291,12 +292,12 @@ public class ServerCommunicationHandler
         return responseStream.ToArray();
     }
 
-    public ChannelReader<object> ReceiveChannel(int id)
+    public Channel<object> ReceiveChannel(int id)
     {
         var channel = Channel.CreateUnbounded<object>();
         // Overwrites any writer already registered for this id.
         pendingStreams[id] = channel.Writer;
-        return channel.Reader;
+        return channel;
     }
 
     public void PushErrorToReceiveQueue(int id, Exception e)
@@ -310,9 +311,10 @@ public class ServerCommunicationHandler
         }
     }
 
-    public void DiscardStream(int id)
+    public void DiscardStream(int id, ChannelWriter<object> writer)
     {
-        if (pendingStreams.Remove(id, out var writer))
+        // Only removes the entry if it is still this writer's, since a newer stream may reuse the id.
+        if (pendingStreams.TryRemove(new KeyValuePair<int, ChannelWriter<object>>(id, writer)))
         {
             writer.Complete();
         }
@@ -407,6 +409,7 @@ public class ServerCommunicationHandler
         // Resets the per-connection state. Ids start again at 3 on the new socket.
         started = false;
         streamIdCounter = 1;
+        webSocket.Dispose();
         webSocket = new();
         
         Utils.Debug("Reconnecting to server ...");
@@ -495,7 +498,7 @@ public class Stream
 {
     private int id;
     private ServerCommunicationHandler serverCommunicationHandler;
-    private readonly ChannelReader<object> pendingDataChannel;
+    private readonly Channel<object> pendingDataChannel;
     
     private readonly int connectionId;
 
@@ -532,7 +535,7 @@ public class Stream
     {
         // Frees the id's channel when the stream is collected, so the map does not keep entries
         // for streams nobody reads.
-        serverCommunicationHandler.DiscardStream(id);
+        serverCommunicationHandler.DiscardStream(id, pendingDataChannel.Writer);
     }
 
     /// <summary>
@@ -544,7 +547,7 @@ public class Stream
     {
         try
         {
-            var response = await pendingDataChannel.ReadAsync();
+            var response = await pendingDataChannel.Reader.ReadAsync();
             var type = response switch
             {
                 // Got data

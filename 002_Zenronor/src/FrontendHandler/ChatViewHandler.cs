@@ -330,9 +330,10 @@ public class ChatViewHandler : Handler {
             Pubkey = groupKeys.PublicKey,
             Privkey = SealedPublicKeyBox.Create(groupKeys.PrivateKey, User.CurrentUser!.KeyPair)
         });
-        // A nonzero GroupId signals success to the view. The local group is still built, stored
-        // and switched to whatever the reply says.
+        // A nonzero GroupId signals success to the view. Only then is the local group built, stored
+        // and switched to.
         JS.Execute($"CreateGroup('{JS.escapeJS(group.name)}', {JsonSerializer.Serialize(reply.GroupId != 0)})");
+        if (reply.GroupId == 0) return;
 
         var newGroup = new Group(reply.GroupId, group.name, true, groupKeys);
         EncryptionHandler.WriteGroupKeys(newGroup);

@@ -118,6 +118,7 @@ public class Settings
         bool timeChanged = settings.SecondsBeforeSendingNotification != ActiveSettings.SecondsBeforeSendingNotification;
         ActiveSettings = settings;
         // The player is rebuilt on every save, so a sound change takes effect at once.
+        NotificationHandler.player.Dispose();
         NotificationHandler.player = new NotificationHandler.AudioPlayer(ActiveSettings.NotificationSound);
         if (timeChanged)
         {

@@ -23,7 +23,7 @@ namespace LibraryLoader
             PinDllImportLibrary(Assembly.GetCallingAssembly(), assemblyName, internalAssemblyName);
         }
 
-        private static void PinDllImportLibrary(Assembly thisAssembly, AssemblyName assemblyName, AssemblyName internalAssemblyName)
+        private static void PinDllImportLibrary(Assembly callingAssembly, AssemblyName assemblyName, AssemblyName internalAssemblyName)
         {
             string extension;
 
@@ -51,7 +51,7 @@ namespace LibraryLoader
             var dllName = assemblyName.Name + extension;
 
             // Matching is by suffix, and the first match in manifest order is used.
-            var resources = from s in thisAssembly.GetManifestResourceNames() where s.EndsWith(internalDllName) select s;
+            var resources = from s in callingAssembly.GetManifestResourceNames() where s.EndsWith(internalDllName) select s;
             if (!resources.Any())
             {
                 throw new DllNotFoundException("Failed to find an embedded " + internalDllName + " file");
@@ -73,7 +73,7 @@ namespace LibraryLoader
             var tempFile = Path.Combine(tempPath, dllName);
 
             byte[] content;
-            using (var resourceStream = thisAssembly.GetManifestResourceStream(resources.First()))
+            using (var resourceStream = callingAssembly.GetManifestResourceStream(resources.First()))
             {
                 // A null stream ends the call without writing or loading anything.
                 if (resourceStream == null)
@@ -110,8 +110,8 @@ namespace LibraryLoader
                 // dependencies, so libraries extracted beside it are found.
                 if (Windows.LoadLibraryEx(tempFile, IntPtr.Zero, LoadLibraryExFlags.LoadWithAlteredSearchPath) == IntPtr.Zero) //Preload Dependency
                 {
-                    var windowsErrorExeption = GetLastWin32ErrorAsException();
-                    throw new DllNotFoundException("Failed to load the native library \"" + tempFile + "\".", windowsErrorExeption);
+                    var windowsErrorException = GetLastWin32ErrorAsException();
+                    throw new DllNotFoundException("Failed to load the native library \"" + tempFile + "\".", windowsErrorException);
                 }
 
                 var hLib = IntPtr.Zero;
@@ -120,8 +120,8 @@ namespace LibraryLoader
                 // the same name then binds to it instead of searching the disk.
                 if (Windows.GetModuleHandleEx(GetModuleHandleExFlags.Pin, dllName, ref hLib) == 0) //Pin Handle
                 {
-                    var windowsErrorExeption = GetLastWin32ErrorAsException();
-                    throw new DllNotFoundException("Failed to pin the native library \"" + tempFile + "\".", windowsErrorExeption);
+                    var windowsErrorException = GetLastWin32ErrorAsException();
+                    throw new DllNotFoundException("Failed to pin the native library \"" + tempFile + "\".", windowsErrorException);
                 }
             }
         }

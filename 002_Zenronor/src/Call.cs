@@ -31,7 +31,7 @@ namespace Zenronor
         public Messagedata.CallInfo Info => (Messagedata.CallInfo)Message.Metadata;
 
         /// <summary>
-        /// Outside StartTransmission, only frames louder than this (see CalculateDecibelRootMediumSquare)
+        /// Outside StartTransmission, only frames louder than this (see CalculateDecibelRootMeanSquare)
         /// are sent; null turns voice activation off.
         /// </summary>
         public double? VoiceActivationThreshold
@@ -125,7 +125,7 @@ namespace Zenronor
         /// The level in dB of the samples' root mean square, in sample units: full scale is about
         /// 90, silence is -∞ and no samples give NaN.
         /// </summary>
-        public static double CalculateDecibelRootMediumSquare(short[] samples)
+        public static double CalculateDecibelRootMeanSquare(short[] samples)
         {
             double sum = 0;
             foreach (short sample in samples)
@@ -168,7 +168,7 @@ namespace Zenronor
         {
             short[] samples = new short[frameBytes / 2];
             Buffer.BlockCopy(pcm, 0, samples, 0, frameBytes);
-            if (!transmitting && !(CalculateDecibelRootMediumSquare(samples) > threshold))
+            if (!transmitting && !(CalculateDecibelRootMeanSquare(samples) > threshold))
                 return;
             byte[] packet = SecretBox.Create(encoder.Encode(samples), Info.Nonce, Info.OneTimeKey);
             byte[] datagram = Info.Header.Concat(packet).ToArray();

@@ -127,7 +127,7 @@ namespace Zenronor
                 string GroupName = await stream.ReadString();
                 byte[] GroupPubkey = await stream.Read();
                 byte[] EncryptedGroupPrivkey = await stream.Read();
-                long GroupMaxChatId = await stream.ReadInt64();
+                long GroupMaxSeenMsgId = await stream.ReadInt64();
                 bool GroupAdmin = await stream.ReadInt32() == 1;
                 // The folder is the name followed directly by the id, e.g. "Team" with 42 gives
                 // "Team42".
@@ -197,7 +197,7 @@ namespace Zenronor
                     group = new Group(GroupId, GroupName, GroupPubkey, GroupPrivkey, GroupAdmin);
                     ChatObjects[GroupId] = group;
                 }
-                group.MaxReadMsgId = GroupMaxChatId;
+                group.MaxReadMsgId = GroupMaxSeenMsgId;
                 int GroupMembers = await stream.ReadInt32();
                 // Members and admins are rebuilt from scratch on every load. The own user is added
                 // to Admins from the group's admin flag.

@@ -80,13 +80,13 @@ namespace Zenronor
                     using (var renameCommand = new SqliteCommand("alter table history rename to old_history", SqliteConnection, transaction))
                     using (var createCommand = new SqliteCommand("create table history (id long not null primary key, sender int, receiver int, authoring_timestamp long, timestamp long, text string)", SqliteConnection, transaction))
                     using (var indexCommand = new SqliteCommand("create index timestamp on history (timestamp DESC)", SqliteConnection, transaction))
-                    using (var migrateCommmand = new SqliteCommand("insert or ignore into history (id, sender, receiver, authoring_timestamp, timestamp, text) select id, sender, receiver, authoring_timestamp, timestamp, text from old_history;", SqliteConnection, transaction))
+                    using (var migrateCommand = new SqliteCommand("insert or ignore into history (id, sender, receiver, authoring_timestamp, timestamp, text) select id, sender, receiver, authoring_timestamp, timestamp, text from old_history;", SqliteConnection, transaction))
                     using (var dropCommand = new SqliteCommand("drop table old_history", SqliteConnection, transaction))
                     {
                         renameCommand.ExecuteNonQuery();
                         createCommand.ExecuteNonQuery();
                         indexCommand.ExecuteNonQuery();
-                        migrateCommmand.ExecuteNonQuery();
+                        migrateCommand.ExecuteNonQuery();
                         dropCommand.ExecuteNonQuery();
                         transaction.Commit();
                     }
@@ -428,14 +428,14 @@ namespace Zenronor
         public async Task<int> GetMinId()
         {
             using (await commandLock.LockAsync())
-            using (SqliteCommand fetchLastChatMessageIdCommand = SqliteConnection.CreateCommand())
+            using (SqliteCommand fetchFirstChatMessageIdCommand = SqliteConnection.CreateCommand())
             {
-                fetchLastChatMessageIdCommand.CommandText = "select min(id) from history;";
+                fetchFirstChatMessageIdCommand.CommandText = "select min(id) from history;";
                 try
                 {
                     // The result is never above 0. An id outside the int range makes
                     // Convert.ToInt32 throw, and the catch turns that into 0.
-                    return Math.Min(0, Convert.ToInt32((await fetchLastChatMessageIdCommand.ExecuteScalarAsync()) as long? ?? 0));
+                    return Math.Min(0, Convert.ToInt32((await fetchFirstChatMessageIdCommand.ExecuteScalarAsync()) as long? ?? 0));
                 }
                 catch
                 {

@@ -71,7 +71,7 @@ namespace Zenronor
         private readonly User ownUser;
         private readonly ChatObjectFromId chatObjectFromId;
         private readonly MessageFromId messageFromId;
-        private int serverMessageId = -1;
+        private int nextTemporaryMessageId = -1;
 
         public MessageProcessor(Main.ReaderGetter reader, History history, User ownUser, ChatObjectFromId chatObjectFromId, MessageFromId messageFromId, int minimumId, string downloadBasePath)
         {
@@ -84,7 +84,7 @@ namespace Zenronor
 
             // Pending messages get temporary ids counting down from here. For example, minimumId 0
             // gives -1, -2, -3. IsPendingMessage treats any id below zero from ownUser as pending.
-            this.serverMessageId = minimumId - 1;
+            this.nextTemporaryMessageId = minimumId - 1;
         }
 
         public event UpdatedMessage OnMessageUpdate;
@@ -96,7 +96,7 @@ namespace Zenronor
         {
             // This compares against Main.ZenronorUser and is read before the sender is replaced
             // below, so it reflects the sender as received.
-            bool isOwnMessage = message.Sender == Main.ZenronorUser;
+            bool isFromZenronorUser = message.Sender == Main.ZenronorUser;
             bool refresh = false;
 
             // identify message sender
@@ -176,7 +176,7 @@ namespace Zenronor
                         OnNotify?.Invoke(chatObject, message.Sender.Name + " sent an image", " ");
                     });
                 }
-                else if (isOwnMessage)
+                else if (isFromZenronorUser)
                 {
                     OnNotify?.Invoke(message.Receiver is Group ? message.Receiver : message.Sender, message.Sender.Name + " offered a file",
                         (encryptedContent as EncryptedFileContent).FileName + $" ({ChatEntryBase.DisplaySize(encryptedContent.Length)})");
@@ -202,7 +202,7 @@ namespace Zenronor
                 // The call target is the group, or the sender in a private chat.
                 callInfo.Target = message.Receiver is Group ? message.Receiver : message.Sender;
 
-                if (isOwnMessage)
+                if (isFromZenronorUser)
                 {
                     // decrypt nonce and key
                     try
@@ -857,19 +857,19 @@ namespace Zenronor
 
         public void WriteNewMessage(ChatObject target, Metadata metadata)
         {
-            var message = new Message(serverMessageId--, ownUser, target, DateTimeOffset.Now, metadata);
+            var message = new Message(nextTemporaryMessageId--, ownUser, target, DateTimeOffset.Now, metadata);
             WriteMessage(message);
         }
 
         public void WriteNewMessage(byte[] text, ChatObject target)
         {
-            var message = new Message(serverMessageId--, ownUser, target, DateTimeOffset.Now, text);
+            var message = new Message(nextTemporaryMessageId--, ownUser, target, DateTimeOffset.Now, text);
             WriteMessage(message);
         }
 
         public void WriteZenronorMessage(string text)
         {
-            var message = new Message(serverMessageId--, Main.ZenronorUser, ownUser, DateTimeOffset.Now, new Metadata{ DisplayText = text });
+            var message = new Message(nextTemporaryMessageId--, Main.ZenronorUser, ownUser, DateTimeOffset.Now, new Metadata{ DisplayText = text });
             // Zenronor notices are stored and shown only. They are never sent.
             history.AddMessage(message);
             OnMessageAdd?.Invoke(message);

@@ -223,12 +223,12 @@ namespace Zenronor
             this.client = client;
             this.dispatcher = dispatcher;
 
-            UTF8Encoding ascii = new UTF8Encoding();
+            UTF8Encoding utf = new UTF8Encoding();
 
             // The handshake runs synchronously. One greeting is sent and exactly one reply is read
             // before the receive loop starts.
-            client.SendMessage(new SSLClient.Message(id, ascii.GetBytes("Hello from the other side!")));
-            Console.WriteLine("Server says: {0}", ascii.GetString(client.ReadMessage().payload));
+            client.SendMessage(new SSLClient.Message(id, utf.GetBytes("Hello from the other side!")));
+            Console.WriteLine("Server says: {0}", utf.GetString(client.ReadMessage().payload));
 
             Task.Run(() =>
             {
@@ -255,7 +255,7 @@ namespace Zenronor
                         {
                             end_id = msg.id;
                             GenericStream stream = new GenericStream(this, msg.id);
-                            string str = ascii.GetString(msg.payload);
+                            string str = utf.GetString(msg.payload);
                             // "ping" streams are never held.
                             if (str != "ping")
                             {

@@ -272,7 +272,7 @@ namespace Zenronor
 
             // The level is clamped to 0–100 to match the bar's range. A NaN result passes through
             // Math.Min and Math.Max, so it is filtered out separately.
-            double calc = Math.Min(100, Math.Max(0, Call.CalculateDecibelRootMediumSquare(samples)));
+            double calc = Math.Min(100, Math.Max(0, Call.CalculateDecibelRootMeanSquare(samples)));
             if (!double.IsNaN(calc))
                 Dispatcher.Invoke(() => VoiceChatActivationBar.Value = calc);
         }

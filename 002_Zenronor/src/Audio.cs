@@ -13,7 +13,7 @@ namespace Zenronor
         // stereo audio allows for greater sound quality, but requires more outgoing bandwidth
         public const Channels channels = Channels.Stereo;
         // this object is only used for specifying the recording / playback data format
-        static WaveFormat waveFormat = new WaveFormat(48000, 16, 2);
+        static WaveFormat waveFormat = new WaveFormat((int)samplingRate, 16, (int)channels);
 
         public delegate void OnReceive(byte[] buffer, int length);
         public void StartRecording(OnReceive onReceive)

@@ -98,7 +98,7 @@ namespace Zenronor
                 // A message received by the own user belongs to the sender's chat; any other
                 // message belongs to its receiver, a user or a group. AddMessage and
                 // MarkMessageRead use the same rule.
-                ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : (ChatObject)message.Receiver;
+                ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : message.Receiver;
                 // The chat must already have a log entry, because the indexer throws
                 // KeyNotFoundException otherwise.
                 lock (chatLog[chatObject])
@@ -120,7 +120,7 @@ namespace Zenronor
 
         internal void AddMessage(Message message, bool prepend = false)
         {
-            ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : (ChatObject)message.Receiver;
+            ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : message.Receiver;
 
             if (!chatLog.TryGetValue(chatObject, out SortedDictionary<long, Message> entries))
             {
@@ -153,7 +153,7 @@ namespace Zenronor
 
         public void MarkMessageRead(Message message)
         {
-            ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : (ChatObject)message.Receiver;
+            ChatObject chatObject = message.Receiver == OwnUser ? message.Sender : message.Receiver;
 
             // Read state only moves forward: a lower or equal id neither changes MaxReadMsgId nor
             // raises ReadChat.

@@ -74,7 +74,7 @@ namespace Zenronor
             }
             if (message.Metadata is EncryptedBinaryContent fileAttachment)
             {
-                if (fileAttachment.DownloadProgress != -1)
+                if (fileAttachment.DownloadProgress != EncryptedBinaryContent.DOWNLOAD_PROGRESS_DEFAULT)
                 {
                     chatmsg.SetSingleButton(new ChatEntryBase.Button { handler = Data.eventHandlers.HandleDownloadAbort, text = "Abort" });
                 }

@@ -350,7 +350,7 @@ namespace Zenronor
                 {
                     messageSpan.Inlines.Add((enc is EncryptedFileContent efc) ? "File offered: " + efc.FileName + " (" + DisplaySize(size, -1) + ")\n" : "Image offered: (" + DisplaySize(size, -1) + ")\n");
                     AddSingleButton();
-                    if (enc.DownloadProgress == -2)
+                    if (enc.DownloadProgress == EncryptedBinaryContent.DOWNLOAD_PROGRESS_SENDER_ABORT)
                     {
                         messageSpan.Inlines.Add(" - aborted by sender");
                         SingleButton.Content = "Retry download";

@@ -795,7 +795,7 @@ namespace Zenronor
                     int block_length;
                     // A positive block length is followed by a data block. Zero ends the file, and
                     // a negative value ends it as a failure.
-                    while ((block_length = await stream.ReadInt32()) > 0 && encrypted.DownloadProgress != -1)
+                    while ((block_length = await stream.ReadInt32()) > 0 && encrypted.DownloadProgress != EncryptedBinaryContent.DOWNLOAD_PROGRESS_DEFAULT)
                     {
                         pendingBytes = true;
                         byte[] bytes = await stream.Read();
@@ -804,7 +804,7 @@ namespace Zenronor
                         file.Write(bytes, 0, bytes.Length);
                         // This is checked again after the read, because a cancel can arrive while
                         // waiting for bytes.
-                        if (encrypted.DownloadProgress == -1)
+                        if (encrypted.DownloadProgress == EncryptedBinaryContent.DOWNLOAD_PROGRESS_DEFAULT)
                             return null; // download cancelled
                         encrypted.DownloadProgress += bytes.Length;
                         OnMessageUpdate?.Invoke(message.MessageId, message, true); // update progress
@@ -817,11 +817,11 @@ namespace Zenronor
 
                     if(block_length == -1)
                     {
-                        encrypted.DownloadProgress = -2;
+                        encrypted.DownloadProgress = EncryptedBinaryContent.DOWNLOAD_PROGRESS_SENDER_ABORT;
                     }
                     else
                     {
-                        encrypted.DownloadProgress = -3;
+                        encrypted.DownloadProgress = EncryptedBinaryContent.DOWNLOAD_PROGRESS_USER_ABORT;
                     }
 
                     return null;
@@ -852,7 +852,7 @@ namespace Zenronor
                 action();
 
             // cancel local request
-            ((EncryptedBinaryContent)message.Metadata).DownloadProgress = -3;
+            ((EncryptedBinaryContent)message.Metadata).DownloadProgress = EncryptedBinaryContent.DOWNLOAD_PROGRESS_USER_ABORT;
         }
 
         public void WriteNewMessage(ChatObject target, Metadata metadata)

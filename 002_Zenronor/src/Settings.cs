@@ -110,7 +110,7 @@ namespace Zenronor
                 waveIn = new WaveInEvent
                 {
                     BufferMilliseconds = 50,
-                    WaveFormat = new WaveFormat(48000, 16, 2)
+                    WaveFormat = new WaveFormat((int)Audio.samplingRate, 16, (int)Audio.channels)
                 };
                 waveIn.DataAvailable += OnMicrophoneDataAvailable;
                 waveIn.StartRecording();

@@ -102,7 +102,7 @@ namespace Zenronor.Messagedata{
                 case "incoming_call":       return new CallInfo(reader, message.Sender);
                 case "join_call":           return new CallJoin(reader);
                 case "end_call":            return new CallEnd(reader);
-                case "call":                return new CallInfo(reader, (ChatObject)message.Sender, message.Receiver);
+                case "call":                return new CallInfo(reader, message.Sender, message.Receiver);
                 case "access_request":      return new AccessRequest(reader);
                 case "friend_request":      return new FriendRequest(reader);
                 case "group_request":       return new GroupRequest(reader);

@@ -107,8 +107,7 @@ namespace Zenronor
                 // With nothing shown yet but a pending batch, the latest queued entry serves as
                 // the base so a summary can be built before anything is visible.
                 baseNotification = pnsList.LastOrDefault().Value!;
-                var any = pnsList.Where(kv => kv.Key.Item1 == "summary").FirstOrDefault();
-                summaryNotification = any.Value;
+                summaryNotification = pnsList.Where(kv => kv.Key.Item1 == "summary").FirstOrDefault().Value;
             }
             if (baseNotification != null)
             {

@@ -175,13 +175,13 @@ public partial class JS : WebView
 
     public class JSBridge : Java.Lang.Object
     {
-        private JS fv;
+        private JS handler;
 
-        public JSBridge(JS handler) => this.fv = handler;
+        public JSBridge(JS handler) => this.handler = handler;
 
         [Android.Webkit.JavascriptInterface]
         [Java.Interop.Export("invoke")]
-        public void Invoke(string data) => fv.handleSubmission(data, Array.Empty<object>());
+        public void Invoke(string data) => handler.handleSubmission(data, Array.Empty<object>());
     }
 
 

@@ -132,11 +132,10 @@ public class ServerCommunicationHandler
             throw new ConnectionClosedException("Tried to write to non-open websocket");
 
         // Instantiate new Protocol wrapper class
-        var notSureWhyThisIsNeeded = AuthenticatedConnection ? (IExtensible)new AuthenticatedClient() : new UnauthenticatedClient();
+        var protoObject = AuthenticatedConnection ? (IExtensible)new AuthenticatedClient() : new UnauthenticatedClient();
+
         // Exactly one property of the wrapper must have the message's type. Single throws if there
         // is none or more than one.
-        var protoObject = (IExtensible)notSureWhyThisIsNeeded;
-
         // Find the correct field to set in the wrapper class
         var property = protoObject.GetType().GetProperties()
             .Single(p => p.PropertyType == message.GetType());
@@ -548,7 +547,7 @@ public class Stream
         try
         {
             var response = await pendingDataChannel.Reader.ReadAsync();
-            var type = response switch
+            return response switch
             {
                 // Got data
                 MemoryStream e => (T)Serializer.Deserialize(typeof(T), e),
@@ -557,7 +556,6 @@ public class Stream
                 // Fallback
                 not null => throw new Exception($"Invalid type received on stream: {response.GetType()}")
             };
-            return type;
         }
         catch (ChannelClosedException)
         {
